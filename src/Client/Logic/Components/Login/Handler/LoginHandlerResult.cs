@@ -1,0 +1,16 @@
+using Shared.Client.Logic.Components.Ui.Types;
+
+namespace Shared.Client.Logic.Components.Login.Handler {
+    /// <summary>
+    /// The next login state plus an optional error to show; null means no error.
+    /// </summary>
+    public class LoginHandlerResult {
+        public LoginHandlerResult(LoginState loginState, ErrorMessage errorMessage = null) {
+            LoginState = loginState;
+            ErrorMessage = errorMessage;
+        }
+
+        public LoginState LoginState { get; }
+        public ErrorMessage ErrorMessage { get; }
+    }
+}

@@ -1,0 +1,18 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+public class EnterPasswordCertificatePinAction : UserAction
+{
+    public RemedyProperties RemedyProperties { get; }
+
+    /// <summary>
+    /// Takes one string argument to produce signed data, unlike the variant without a PIN.
+    /// </summary>
+    public Func<string, SignedData> CreateSignedDataFunction { get; }
+
+    public string? Pin { get; set; }
+
+    public override string Type => "enterPasswordCertificatePin";
+}
