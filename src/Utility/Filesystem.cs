@@ -247,10 +247,10 @@ namespace Shared.Utility
         /// <returns></returns>
         public static DirectoryInfo GetMaxVersionInDirs(IEnumerable<DirectoryInfo> directories)
         {
-            Version maxVersion = null;
+            System.Version maxVersion = null;
             DirectoryInfo maxVersionDir = null;
             foreach (var d in directories) {
-                if (Version.TryParse(d.Name, out Version foundVersion)) {
+                if (System.Version.TryParse(d.Name, out System.Version foundVersion)) {
                     // Version treats any instance as greater than null, so the first parseable
                     // name always takes the lead. Names that do not parse, such as "v1.2", are
                     // ignored. If no name parses, the result is null.

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
-using Shared.Client.Logic.SharedAssets;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Utility;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Shared.Client.Logic.SharedAssets;
 
 namespace Shared.Client.DeviceClaims.Implementations;
 

@@ -1,0 +1,6 @@
+namespace Shared.Client.App.Interfaces;
+
+public interface ISettingsManager
+{
+    string ScriptsPath { get; }
+}
