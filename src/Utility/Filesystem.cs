@@ -228,7 +228,7 @@ namespace Shared.Utility
             foreach (var subDirInfo in dirInfo.GetDirectories()) {
                 clean = clean && RemoveFolder(subDirInfo.FullName);
                 try {
-                    subDirInfo.Delete();
+                    if (Directory.Exists(subDirInfo.FullName)) subDirInfo.Delete();
                 } catch (Exception e) {
                     clean = false;
                     if (logFileErrors) {

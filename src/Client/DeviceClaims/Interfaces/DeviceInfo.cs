@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace Shared.Base.Types;
+namespace Shared.Client.DeviceClaims.Interfaces;
 
 public class DeviceInfo
 {
