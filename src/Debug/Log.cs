@@ -1,7 +1,7 @@
 namespace Shared.Debug;
 
 /// <summary>
-/// Process-wide log. Lines at or above <see cref="Level"/> go to standard error.
+/// Process-wide log. Lines at or above <see cref="Level"/> go to standard error (and FilePath).
 /// </summary>
 public static class Log
 {
@@ -21,6 +21,11 @@ public static class Log
         }
     }
 
+    /// <summary>
+    /// When set, lines are also appended to this file.
+    /// </summary>
+    public static string? FilePath { get; set; }
+
     public static bool IsDebugEnabled => _level <= LogLevel.Debug;
     public static bool IsTraceEnabled => _level <= LogLevel.Trace;
 
@@ -39,6 +44,7 @@ public static class Log
         lock (Lock)
         {
             Console.Error.WriteLine(line);
+            if (FilePath != null) File.AppendAllText(FilePath, line + Environment.NewLine);
         }
     }
 }

@@ -357,7 +357,7 @@ public class ProxyVpnDevice : IVpnDevice
         }
     }
 
-    public void Deploy(string deploymentJson, string p12, string ca)
+    public async Task Deploy(string deploymentJson, string p12, string ca)
     {
         if (deploymentJson == null || p12 == null || ca == null)
         {
@@ -396,7 +396,7 @@ public class ProxyVpnDevice : IVpnDevice
             _jsonDeployment = deploymentJson;
             _vpnDeployment = deployment;
 
-            Redeploy();
+            await Task.Run(() => Redeploy());
         }
         finally
         {

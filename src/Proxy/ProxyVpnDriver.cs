@@ -105,6 +105,10 @@ public class ProxyVpnDriver : IVpnDriver, IDisposable, IVpnDriverControlChannelC
         OutOfSync = false;
     }
 
+    public void LogExtraInfo()
+    {
+    }
+
     public void SetLogLevel(LogLevel logLevel)
     {
     }

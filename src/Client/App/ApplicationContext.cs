@@ -5,7 +5,6 @@ using Shared.Base.Types;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Factory;
-using Shared.Client.Logic.SSL.Types;
 using Shared.Debug;
 using Shared.FIDO2;
 using Shared.Ssl;

@@ -1,7 +1,6 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
-using Shared.Client.App.Interfaces;
+using Shared.Client.App;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Utility;
@@ -11,23 +10,15 @@ namespace Shared.Tests.DeviceClaims;
 
 public class DeviceScriptHandlerTests : IDisposable
 {
-    private sealed class Settings(string scriptsPath) : ISettingsManager
-    {
-        public string ScriptsPath { get; } = scriptsPath;
-    }
-
-    private sealed class ShellHandler() : ScriptExtensionHandler(".sh")
-    {
-        public override ProcessStartInfo CreateProcessInfo(string filePath, string args) => new("/bin/sh", $"{filePath} {args}");
-    }
-
     private static readonly byte[] Script = Encoding.UTF8.GetBytes("echo \"posture $1\"\n");
-    private readonly string _scripts = Path.Combine(Filesystem.CreateTempDirectory(), "scripts");
+    private readonly string _scripts;
     private readonly DeviceScriptHandler _handler;
 
     public DeviceScriptHandlerTests()
     {
-        _handler = new DeviceScriptHandler(new Settings(_scripts), new List<ScriptExtensionHandler> { new ShellHandler() });
+        var settings = new SettingsManager(Filesystem.CreateTempDirectory());
+        _scripts = settings.ScriptsPath;
+        _handler = new DeviceScriptHandler(settings, new List<ScriptExtensionHandler> { new ShellScriptExtensionHandler() });
     }
 
     public void Dispose()

@@ -18,7 +18,6 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
-using Shared.Client.Resources.Caption;
 using Shared.Client.Tokens;
 using Shared.Cryptography;
 using Shared.Debug;

@@ -19,7 +19,6 @@ using Shared.Cryptography;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Http.Exceptions;
-using Shared.Http.Extensions;
 
 namespace Shared.Client.Logic.Components.Controller
 {

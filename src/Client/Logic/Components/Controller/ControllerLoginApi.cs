@@ -502,7 +502,7 @@ namespace Shared.Client.Logic.Components.Controller
                 // A "precondition failed" reply carries an on-boarding error body. When it asks
                 // for an OTP, the username and message travel in OnBoardingOtpException, and
                 // LoginAsync rethrows that exception to the caller unchanged.
-                var responseBody = Json.Serializer.ToObject<OnBoardingRestErrorContract>(ex.Body);
+                var responseBody = Utility.Json.Serializer.ToObject<OnBoardingRestErrorContract>(ex.Body);
                 if (responseBody.OtpRequired)
                 {
                     throw new OnBoardingOtpException
@@ -667,7 +667,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// <summary>
         /// On Android and iOS the platform resolver is used instead of DnsClient.
         /// </summary>
-        private static bool IsMobile => OperatingSystem.IsAndroid() || OperatingSystem.IsIOS();
+        private static bool IsMobile => System.OperatingSystem.IsAndroid() || System.OperatingSystem.IsIOS();
 
         /// <summary>
         /// Check if DNS can be resolved.

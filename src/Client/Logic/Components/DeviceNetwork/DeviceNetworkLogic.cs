@@ -167,7 +167,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
     {
         try
         {
-            return _systemInformationProvider.GetFilteredDnsSuffixes().ContainsMatchingDnsSuffix(trustedDnsSuffix, logWhatYouFind);
+            return _systemInformationProvider.GetDnsSuffixes().ContainsMatchingDnsSuffix(trustedDnsSuffix, logWhatYouFind);
         }
         catch (Exception ex)
         {

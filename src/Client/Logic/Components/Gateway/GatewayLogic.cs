@@ -188,9 +188,6 @@ namespace Shared.Client.Logic.Components.Gateway
                 // the timer. Only the paths that call Reset skip that wait.
                 _reconnectRetryTimer.RestartTimer(currentTime, RetryTimer.Behavior.Normal);
                 var result = ProcessInternal(currentTime);
-                // Only a pass that returns without throwing resets the single claims-token refresh
-                // allowance.
-                _invalidClaimsTokenDetected = false;
                 if (result != ProcessResult.Failed)
                 {
                     _reconnectRetryTimer.Reset();
@@ -345,6 +342,7 @@ namespace Shared.Client.Logic.Components.Gateway
                         return result;
                     }
                     Log.Info(_debugName.CreateCallerLog($"Successfully logged in."));
+                    _invalidClaimsTokenDetected = false; // Only a login restores the single claims-token refresh allowance.
                     // Notes: PostSend of entitlement token not needed since it was sent with the login request.
                 }
 

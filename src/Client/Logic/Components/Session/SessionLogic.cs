@@ -36,7 +36,6 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
-using Shared.Client.Vpn;
 using Shared.Cryptography;
 using Shared.Debug;
 using Shared.Extensions;
@@ -148,7 +147,7 @@ namespace Shared.Client.Logic.Components.Session
             get
             {
                 // The VPN driver state takes precedence over the sites state.
-                if (_vpnDriverLogic.Status == VpnDriverLogicStatus.Created)
+                if (_vpnDriverLogic.Status == LogicStatus.Working)
                 {
                     return LogicStatus.Working;
                 }
@@ -294,7 +293,7 @@ namespace Shared.Client.Logic.Components.Session
 
             var currentTime = Time.GetTimeInSecondsSinceStart();
             // An empty site list with the change flag set stops every running site.
-            _sitesLogic.SynchronizeSites(new Sites(), true, currentTime);
+            _sitesLogic.SynchronizeSites(new Sites.Types.Sites(), true, currentTime);
 
             ProcessVpnDriver(currentTime);
 
@@ -898,7 +897,7 @@ namespace Shared.Client.Logic.Components.Session
                 _platformTools.ClearCookies();
                 _statusProvider.AppSettings.Setup.ClearRememberMe();
 
-                if (Profile.IdentityProvider is CertificateProvider certificateProvider)
+                if (Profile.IdentityProvider is IdentityProviders.CertificateProvider certificateProvider)
                 {
                     certificateProvider.SecureCertificate.RemoveCertificatePin();
                 }

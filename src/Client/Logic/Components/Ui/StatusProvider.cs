@@ -20,9 +20,9 @@ public class StatusProvider : IActionCenterConsumer
     private readonly ControllerDefinedClientSettings _clientSettingsDefault = new ControllerDefinedClientSettings();
     private readonly LogPackageHandler _logPackageHandler;
     private readonly ISecureStorage _secureStorage;
-    private readonly SessionDetailsHandler _sessionDetailsHandlerDefault = new SessionDetailsHandler();
+    private readonly Session.SessionDetailsHandler _sessionDetailsHandlerDefault = new Session.SessionDetailsHandler();
     private readonly ISettingsManager _settingsManager;
-    private readonly SessionCollection _sessionCollection;
+    private readonly Session.SessionCollection _sessionCollection;
     private readonly ISystemInformationProvider _systemInformationProvider;
     private bool _profilesNeedReload;
     private SessionCollectionLogic _sessionCollectionLogic;
@@ -34,7 +34,7 @@ public class StatusProvider : IActionCenterConsumer
         ISecureStorage secureStorage,
         ISystemInformationProvider systemInformationProvider,
         AppSettings appSettings,
-        SessionCollection sessionCollection
+        Session.SessionCollection sessionCollection
     )
     {
         SetupLogic = setupLogic;
@@ -212,7 +212,7 @@ public class StatusProvider : IActionCenterConsumer
     {
         Log.Debug("Logging out");
 
-        _sessionCollectionLogic.Logout(clearCredentials);
+        _sessionCollectionLogic.Logout(clearCredentials, null);
 
         // A reload that ReloadWebProfiles deferred while not idle runs here. The flag is cleared
         // first so it runs once.

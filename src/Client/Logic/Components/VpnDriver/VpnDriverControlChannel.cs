@@ -87,7 +87,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             try
             {
                 var readTask = _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token);
-                return readTask.Result;
+                return readTask.AsTask().GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {

@@ -489,7 +489,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             // StreamJsonRpc sends this to the UI as an error response with code -10 and message
             // "Not allowed". The call then returns no result, and the contract logic is never
             // reached.
-            throw new RemoteInvocationException("Not allowed", -10, null);
+            throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
         }
     }
 }

@@ -62,13 +62,13 @@ namespace Shared.Client.Logic.Components.Gateway.Types
 
     public class DisconnectedGateway
     {
-        [JsonPropertyName("id")]
+        [JsonPropertyName("id"), JsonInclude]
         public readonly string ConfigId;
         
-        [JsonPropertyName("site-id")]
+        [JsonPropertyName("site-id"), JsonInclude]
         public readonly string SiteId;
 
-        [JsonPropertyName("gw-id")]
+        [JsonPropertyName("gw-id"), JsonInclude]
         public readonly string GatewayId;
 
         public DisconnectedGateway(string siteId, string gatewayId)

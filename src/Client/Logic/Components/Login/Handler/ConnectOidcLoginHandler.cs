@@ -29,6 +29,12 @@ namespace Shared.Client.Logic.Components.Login.Handler {
         private bool _switchUser;
         private bool _blockRetry;
 
+        public ConnectOidcLoginHandler(LoginHandlerContext context) : base(context) {
+            _secureStorage = context.SecureStorage;
+            _providerHandlerFactory = context.ProviderHandlerFactory;
+            _oidcProvider = (OidcProvider) context.LoginData.IdentityProvider;
+        }
+
         protected override void HandleCancel(ExternalLoginAction action) {
             if (!_tryProviderLogin && action.LoginInProgress) {
                 // User has provided input and cancelled to get out of login screen while idp in progress -> kill idp.

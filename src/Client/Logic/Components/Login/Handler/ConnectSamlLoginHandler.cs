@@ -23,6 +23,11 @@ namespace Shared.Client.Logic.Components.Login.Handler {
         private ProviderHandler _providerHandler;
         private bool _tryProviderLogin;
 
+        public ConnectSamlLoginHandler(LoginHandlerContext context) : base(context) {
+            _providerHandlerFactory = context.ProviderHandlerFactory;
+            _samlProvider = (SamlProvider) context.LoginData.IdentityProvider;
+        }
+
 
         protected override void HandleCancel(ExternalLoginAction action) {
             if (!_tryProviderLogin && action.LoginInProgress) {

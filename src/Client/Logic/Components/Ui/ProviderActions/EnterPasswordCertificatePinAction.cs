@@ -5,6 +5,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class EnterPasswordCertificatePinAction : UserAction
 {
+    public EnterPasswordCertificatePinAction(string id, string message, RemedyProperties remedyProperties, string? groupId,
+        Func<string, SignedData> createSignedDataFunction) : base(id, message, remedyProperties.Name, groupId, false)
+    {
+        RemedyProperties = remedyProperties;
+        CreateSignedDataFunction = createSignedDataFunction;
+    }
+
     public RemedyProperties RemedyProperties { get; }
 
     /// <summary>

@@ -1,0 +1,8 @@
+namespace Shared.Base.Exceptions;
+
+/// <summary>
+/// The gateway no longer knows the session.
+/// </summary>
+public class SessionNotFoundException : Exception
+{
+}

@@ -1,0 +1,12 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+/// <summary>
+/// Answers a second-factor prompt with a push approval.
+/// </summary>
+public class RespondMfaPushContractLogic(UserActionContract contract) : ContractLogic<UserActionContract>(contract)
+{
+    protected override void Run() => Answer<OtpAction>(Contract.Id, action => action.Push = true);
+}

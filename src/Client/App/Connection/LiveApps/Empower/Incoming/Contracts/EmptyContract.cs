@@ -1,0 +1,8 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+/// <summary>
+/// An endpoint that takes nothing.
+/// </summary>
+public class EmptyContract
+{
+}

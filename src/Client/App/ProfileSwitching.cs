@@ -1,0 +1,8 @@
+namespace Shared.Client.App;
+
+public enum ProfileSwitching
+{
+    None,
+    Switching,
+    Done
+}

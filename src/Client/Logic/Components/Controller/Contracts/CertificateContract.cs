@@ -1,0 +1,11 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts;
+
+public class CertificateContract
+{
+    /// <summary>
+    /// PEM certificate.
+    /// </summary>
+    [JsonPropertyName("certificate")] public string Certificate { get; set; }
+}

@@ -1,0 +1,25 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources;
+
+namespace Shared.Client.Logic.Components.Controller.Interfaces;
+
+/// <summary>
+/// Interactive sign-in at a controller: profile initialisation, login and on-boarding OTP.
+/// </summary>
+public interface IControllerLoginApi : IDisposable
+{
+    event Action OnCollectiveFailoverTriggered;
+    bool IsControllerInitialized();
+    void InitializeController(ControllerUrl controllerUrl, string caFingerprint, string identityProviderName, string nextCaFingerprint,
+        out IdentityProvider identityProvider, out string newCertificate, out string newCertificateFingerprint);
+    Task LoginAsync(LoginData loginData, AuthenticationDisplayMessages displayMessages);
+    Task LoginWithOnBoardingOtpAsync(LoginData loginData, string otp, Func<bool> isCanceled);
+    ProviderNameObject GetProviderDetails(string providerName);
+    IOtpSeed InitializeOnBoardingOtpSeed();
+    Task<bool> IsDnsResponsive();
+    void CleanUp();
+}

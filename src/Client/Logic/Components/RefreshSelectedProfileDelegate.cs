@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components;
+
+public delegate bool RefreshSelectedProfileDelegate();

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.Sites;
+
+public enum SitesLogicStatus
+{
+    Working,
+    Idle
+}

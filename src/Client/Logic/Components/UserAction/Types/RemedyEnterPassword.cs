@@ -1,0 +1,22 @@
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+
+namespace Shared.Client.Logic.Components.UserAction.Types;
+
+/// <summary>
+/// A gateway remedy that asks for the password again (or a fresh token of the identity provider).
+/// </summary>
+public class RemedyEnterPassword : IConsumable
+{
+    public RemedyEnterPassword(string message, RemedyProperties remedyProperties, string actionIdentifier, string? groupId)
+    {
+        Message = message;
+        RemedyProperties = remedyProperties;
+        ActionIdentifier = actionIdentifier;
+        GroupId = groupId;
+    }
+
+    public string Message { get; }
+    public RemedyProperties RemedyProperties { get; }
+    public string ActionIdentifier { get; }
+    public string? GroupId { get; }
+}

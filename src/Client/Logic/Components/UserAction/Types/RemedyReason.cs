@@ -1,0 +1,22 @@
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+
+namespace Shared.Client.Logic.Components.UserAction.Types;
+
+/// <summary>
+/// A gateway remedy that asks for a reason text.
+/// </summary>
+public class RemedyReason : IConsumable
+{
+    public RemedyReason(string message, RemedyProperties remedyProperties, string actionIdentifier, string? groupId)
+    {
+        Message = message;
+        RemedyProperties = remedyProperties;
+        ActionIdentifier = actionIdentifier;
+        GroupId = groupId;
+    }
+
+    public string Message { get; }
+    public RemedyProperties RemedyProperties { get; }
+    public string ActionIdentifier { get; }
+    public string? GroupId { get; }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Http.Exceptions;
+
+public class HttpPreconditionFailedException : HttpException
+{
+    public HttpPreconditionFailedException(string body) : base(412, body)
+    {
+    }
+}

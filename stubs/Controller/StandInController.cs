@@ -1,0 +1,53 @@
+using System.Net;
+
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+
+namespace Shared.Stubs.Controller;
+
+/// <summary>
+/// Stands in for the VPN controller (an outside REST server): HTTPS on 127.0.0.1 with its own CA,
+/// test users, identity providers and sites from its JSON config.
+/// </summary>
+public sealed class StandInController
+{
+    private readonly WebApplication _app;
+
+    private StandInController(WebApplication app, Uri url, string caFingerprint, string dataFolder)
+    {
+        _app = app;
+        Url = url;
+        CaFingerprint = caFingerprint;
+        DataFolder = dataFolder;
+    }
+
+    public Uri Url { get; }
+    public string CaFingerprint { get; }
+    public string DataFolder { get; }
+
+    public static async Task<StandInController> StartAsync(string configFile)
+    {
+        var config = ControllerConfig.Load(configFile);
+        var dataFolder = Path.GetFullPath(config.DataFolder, Path.GetDirectoryName(Path.GetFullPath(configFile)));
+        var ca = Ca.LoadOrCreate(dataFolder, "ca", "CN=Stand-in Controller CA");
+        var nextCa = config.CreateNextCa ? Ca.LoadOrCreate(dataFolder, "next-ca", "CN=Stand-in Controller Next CA") : null;
+
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        var serverCertificate = ca.CreateServerCertificate();
+        builder.WebHost.ConfigureKestrel(kestrel =>
+            kestrel.Listen(IPAddress.Loopback, config.Port, listen => listen.UseHttps(serverCertificate)));
+        var app = builder.Build();
+        new Endpoints(config, ca, nextCa, dataFolder).Map(app);
+        await app.StartAsync();
+
+        var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+        return new StandInController(app, new Uri(address), ca.Fingerprint, dataFolder);
+    }
+
+    public async Task StopAsync()
+    {
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+    }
+}

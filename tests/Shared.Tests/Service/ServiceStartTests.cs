@@ -1,0 +1,149 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using Shared.Client.App;
+using Shared.Client.Logic.Factory;
+using Shared.Client.Service;
+using Shared.Stubs.Controller;
+using Shared.Stubs.Gateway;
+using Shared.Stubs.Ui;
+using Shared.Stubs.VpnDriver;
+using Xunit;
+
+namespace Shared.Tests.Service;
+
+/// <summary>
+/// The service as Program starts it, driven through a real TCP connection by the UI stand-in, against
+/// the controller, gateway and VPN driver stand-ins.
+/// </summary>
+public class ServiceStartTests : IAsyncLifetime
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("service-tests-").FullName;
+    private readonly ConcurrentQueue<string> _notifications = new();
+    private StandInController _controller;
+    private StandInGateway _gateway;
+    private StandInVpnDriver _driver;
+    private App _app;
+    private Task _run;
+    private UiClient _ui;
+    private JsonNode _state;
+
+    public async Task InitializeAsync()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs")))
+        {
+            root = Path.GetDirectoryName(root)!;
+        }
+
+        var gatewayPort = FreePort();
+        var controller = JsonNode.Parse(File.ReadAllText(Path.Combine(root, "stubs", "Controller", "controller.json")))!;
+        controller["port"] = 0;
+        controller["dataFolder"] = "controller";
+        controller["sites"]![0]!["gateways"]![0]!["port"] = gatewayPort;
+        _controller = await StandInController.StartAsync(Write("controller.json", controller.ToJsonString()));
+        _gateway = await StandInGateway.StartAsync(Write("gateway.json", $$"""{"port":{{gatewayPort}},"controllerDataFolder":"controller"}"""));
+        _driver = await StandInVpnDriver.StartAsync(Write("driver.json", """{"port":0}"""));
+
+        var port = FreePort();
+        var settings = ServiceSettings.Load(Write("service.json", $$"""{"dataFolder":"service","port":{{port}},"driverPort":{{_driver.Port}}}"""));
+        var logicFactory = new LogicFactory(settings);
+        _app = new App(logicFactory, new ServiceListenerFactory(logicFactory, port));
+        _run = Task.Run(() => _app.RunUntilExit());
+        for (var i = 0; _ui == null; i++)
+        {
+            try
+            {
+                _ui = await UiClient.ConnectAsync(port);
+            }
+            catch (SocketException) when (i < 100)
+            {
+                await Task.Delay(100);
+            }
+        }
+
+        _ui.OnNotification += (method, parameters) =>
+        {
+            _notifications.Enqueue(method);
+            if (method == "currentState") _state = parameters![0];
+        };
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (!_run.IsCompleted)
+        {
+            await _ui.CallAsync("quit");
+            await _run.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+
+        _ui.Dispose();
+        _app.Dispose();
+        await _driver.DisposeAsync();
+        await _gateway.DisposeAsync();
+        await _controller.StopAsync();
+        Directory.Delete(_folder, true);
+    }
+
+    [Fact]
+    public async Task Ready_IsAnsweredWithTheCurrentState()
+    {
+        await _ui.CallAsync("ready", false);
+
+        await UntilAsync(() => _state != null);
+        Assert.Equal("Idle", (string)_state["connectionStatus"]);
+        Assert.Empty(_state["profiles"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task SignsInFromAProvidedUrlToConnected_ThenLogsOut()
+    {
+        await _ui.CallAsync("ready", false);
+        await _ui.CallAsync("setProvidedUrl", $"{_controller.Url}?caFingerprint={_controller.CaFingerprint}&identityProvider=local");
+        await UntilAsync(() => _state?["pendingActions"]!.AsArray().Any(a => (string)a!["type"] == "CredentialsLoginAction") == true);
+        Assert.Single(_state["profiles"]!.AsArray());
+
+        await _ui.CallAsync("loginCredentials", "alice", "alice-password");
+        await UntilAsync(() => (string)_state["connectionStatus"] == "Connected");
+        Assert.Equal("alice", (string)_state["sessionDetails"]!["username"]);
+
+        await _ui.CallAsync("logout");
+        await UntilAsync(() => (string)_state["connectionStatus"] == "Idle");
+    }
+
+    [Fact]
+    public async Task Quit_EndsRunUntilExit()
+    {
+        await _ui.CallAsync("quit");
+
+        await _run.WaitAsync(TimeSpan.FromSeconds(30));
+        await UntilAsync(() => _notifications.Contains("shutdown"));
+    }
+
+    private string Write(string name, string json)
+    {
+        var file = Path.Combine(_folder, name);
+        File.WriteAllText(file, json);
+        return file;
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static async Task UntilAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 600 && !condition(); i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(condition());
+    }
+}
