@@ -18,6 +18,8 @@ public class ControllerConfig
     [JsonPropertyName("entitlementTokenMinutes")] public int EntitlementTokenMinutes { get; set; } = 60;
     [JsonPropertyName("clientCertificateDays")] public int ClientCertificateDays { get; set; } = 30;
     [JsonPropertyName("onBoardingCookieDays")] public int OnBoardingCookieDays { get; set; } = 30;
+    [JsonPropertyName("inactivityTimeoutMinutes")] public int InactivityTimeoutMinutes { get; set; }
+    [JsonPropertyName("networkInactivityTimeoutEnabled")] public bool NetworkInactivityTimeoutEnabled { get; set; }
     [JsonPropertyName("users")] public List<User> Users { get; set; } = new();
     [JsonPropertyName("identityProviders")] public List<Provider> IdentityProviders { get; set; } = new();
     [JsonPropertyName("sites")] public List<Site> Sites { get; set; } = new();

@@ -30,10 +30,10 @@ internal sealed class LoginTestBed : IAsyncDisposable
         Controller = controller;
         Storage = new SecureStorage(Path.Combine(folder, "client"));
         Tokens = new TokenProvider();
-        var certificates = new CertificateProvider(Storage, Tokens);
-        ControllerApi = new ControllerApi(Storage, new SystemInformationProvider(), certificates, Tokens, null,
+        Certificates = new CertificateProvider(Storage, Tokens);
+        ControllerApi = new ControllerApi(Storage, new SystemInformationProvider(), Certificates, Tokens, null,
             new NoDeviceClaims(), new OverrideSrcIpProvider(), 30);
-        var loginApi = new ControllerLoginApi(ControllerApi, certificates, Storage, Tokens, false);
+        var loginApi = LoginApi = new ControllerLoginApi(ControllerApi, Certificates, Storage, Tokens, false);
         var url = new ControllerUrl(controller.Url, null);
         loginApi.InitializeController(url, controller.CaFingerprint, providerName, null, out var provider, out _, out _);
         LoginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
@@ -46,6 +46,8 @@ internal sealed class LoginTestBed : IAsyncDisposable
     public ActionCenter ActionCenter { get; } = new();
     public SecureStorage Storage { get; }
     public TokenProvider Tokens { get; }
+    public CertificateProvider Certificates { get; }
+    public ControllerLoginApi LoginApi { get; }
     public ControllerApi ControllerApi { get; }
     public LoginData LoginData { get; }
     public ProviderHandlerFactory ProviderHandlers { get; }

@@ -4,6 +4,7 @@ using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
 using StreamJsonRpc;
 using Xunit;
 
@@ -118,6 +119,24 @@ public class EmpowerRpcServiceTests
         await bed.WaitForAsync(() => bed.StatusProvider.ConnectionStatus == ConnectionStatus.Connected);
         await ui.InvokeAsync("logout");
         await bed.WaitForAsync(() => bed.Pending<CredentialsLoginAction>() != null);
+        Assert.Equal(ConnectionStatus.Idle, bed.StatusProvider.ConnectionStatus);
+    }
+
+    [Fact]
+    public async Task NetworkIdleBeyondTheControllersTimeout_SignsOut()
+    {
+        await using var bed = await RpcTestBed.StartAsync(config =>
+        {
+            config["inactivityTimeoutMinutes"] = 1;
+            config["networkInactivityTimeoutEnabled"] = true;
+        });
+        await SignInAsync(bed);
+        ErrorMessage? shown = null;
+        bed.StatusProvider.OnPendingConsumerActionsUpdated += () => shown ??= bed.Pending<CredentialsLoginAction>()?.LogoutErrorMessage;
+
+        await bed.Driver.SendNetworkIdleStatusAsync(120);
+
+        await bed.WaitForAsync(() => shown.HasError());
         Assert.Equal(ConnectionStatus.Idle, bed.StatusProvider.ConnectionStatus);
     }
 

@@ -50,15 +50,20 @@ internal sealed class RpcTestBed : IAsyncDisposable
     public SessionCollection Sessions { get; private set; }
     public StandInGateway Gateway => _gateway;
 
-    public static async Task<RpcTestBed> StartAsync()
+    public StandInVpnDriver Driver => _driver;
+
+    /// <summary>
+    /// configure may change the controller stand-in's settings.
+    /// </summary>
+    public static async Task<RpcTestBed> StartAsync(Action<JsonNode>? configure = null)
     {
         var bed = new RpcTestBed();
-        await bed.StartStandInsAsync();
+        await bed.StartStandInsAsync(configure);
         bed.StartService();
         return bed;
     }
 
-    private async Task StartStandInsAsync()
+    private async Task StartStandInsAsync(Action<JsonNode>? configure)
     {
         var root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs")))
@@ -75,6 +80,7 @@ internal sealed class RpcTestBed : IAsyncDisposable
         config["port"] = 0;
         config["dataFolder"] = Path.Combine(_folder, "controller");
         config["sites"]![0]!["gateways"]![0]!["port"] = gatewayPort;
+        configure?.Invoke(config);
         File.WriteAllText(Path.Combine(_folder, "controller.json"), config.ToJsonString());
         File.WriteAllText(Path.Combine(_folder, "gateway.json"), $$"""{"port":{{gatewayPort}},"controllerDataFolder":"controller"}""");
         File.WriteAllText(Path.Combine(_folder, "driver.json"), """{"port":0}""");
