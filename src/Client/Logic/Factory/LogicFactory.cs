@@ -48,7 +48,7 @@ public class LogicFactory
         var sessionCollection = new SessionCollection();
         var setup = new Setup(dataFolder, sessionCollection, secureStorage);
         var onDemandClaims = new DefaultOnDemandClaimProvider();
-        var deviceScripts = new DeviceScriptHandler(settingsManager);
+        var deviceScripts = new DeviceScriptHandler(settingsManager, new List<ScriptExtensionHandler> { new ShellScriptExtensionHandler() });
         var overrideSrcIp = new OverrideSrcIpProvider();
         var setupLogic = new SetupLogic(setup, settingsManager, () =>
         {

@@ -307,7 +307,7 @@ namespace Shared.Client.Logic.Components.Session
             // The status switches to Connecting before anything else. Without a site status
             // provider (before LoggedInState), only claims and session details are resumed.
             _internalState.ConnectionStatus = ConnectionStatus.Connecting;
-            _controllerLogic.ForceDeviceClaimUpdate();
+            _controllerLogic?.ForceDeviceClaimUpdate();
             SessionDetailsHandler.Resume();
             if (_siteStatusProvider == null)
             {
