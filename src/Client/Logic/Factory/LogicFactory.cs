@@ -5,6 +5,7 @@ using Shared.Client.App.Configuration;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Implementations;
+using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Controller;
@@ -26,11 +27,17 @@ public class LogicFactory
     private const int ControllerConnectionTimeoutSeconds = 30;
 
     private readonly ServiceSettings _settings;
-    private readonly SystemInformationProvider _systemInformation = new();
+    private readonly ISystemInformationProvider _systemInformation;
 
+    /// <summary>
+    /// A web client reports its device itself; any other client runs on this machine.
+    /// </summary>
     public LogicFactory(ServiceSettings settings)
     {
         _settings = settings;
+        _systemInformation = settings.ClientType == ClientType.Web
+            ? new WebSystemInformationProvider(settings.LogFolder ?? settings.DataFolder)
+            : new SystemInformationProvider();
     }
 
     public Os OsInformation => _systemInformation.OsInformation;
