@@ -53,8 +53,10 @@ public class ControllerConfig
         [JsonPropertyName("radius")] public bool Radius { get; set; }
         /// <summary>On-boarding OTP by push: approved when the client sends the user's password.</summary>
         [JsonPropertyName("push")] public bool Push { get; set; }
+        /// <summary>On-boarding with a FIDO2 security key: registered at the first sign-in, asked for after that.</summary>
+        [JsonPropertyName("fido2")] public bool Fido2 { get; set; }
 
-        [JsonIgnore] public bool NeedsOtp => !string.IsNullOrEmpty(OtpSecret) || Push;
+        [JsonIgnore] public bool NeedsOtp => !string.IsNullOrEmpty(OtpSecret) || Push || Fido2;
 
         /// <summary>
         /// RFC 6238 TOTP (HMAC-SHA1, 30 s, 6 digits), one step of clock drift either way.

@@ -149,4 +149,20 @@ public class LoginLogicTests
 
         Assert.True(await bed.TickAsync(logic, () => false));
     }
+
+    [Fact]
+    public async Task OnBoardingFido2_RegistersTheSecurityKeyAndSignsIn()
+    {
+        await using var bed = await LoginTestBed.StartAsync("local");
+        var logic = bed.Factory.Create(bed.LoginData, () => false, false);
+        var form = await WaitForFormAsync(bed, logic);
+        form.Username = "erin";
+        form.Password = new SecureBytes("erin-password");
+        form.SubmitWithProcessing();
+
+        await bed.TickAsync(logic, () => bed.Pending<OnBoardingOtpAction>() is { FIDO2: true });
+        bed.Pending<OnBoardingOtpAction>().SubmitWithProcessing();
+
+        Assert.True(await bed.TickAsync(logic, () => false));
+    }
 }
