@@ -1,4 +1,5 @@
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -12,10 +13,13 @@ namespace Shared.Stubs.Controller;
 public sealed class StandInController
 {
     private readonly WebApplication _app;
+    private readonly Ca _nextCa;
+    private X509Certificate2 _serverCertificate;
 
-    private StandInController(WebApplication app, Uri url, string caFingerprint, string dataFolder)
+    private StandInController(WebApplication app, Uri url, string caFingerprint, string dataFolder, Ca nextCa)
     {
         _app = app;
+        _nextCa = nextCa;
         Url = url;
         CaFingerprint = caFingerprint;
         DataFolder = dataFolder;
@@ -34,16 +38,23 @@ public sealed class StandInController
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        StandInController controller = null;
         var serverCertificate = ca.CreateServerCertificate();
-        builder.WebHost.ConfigureKestrel(kestrel =>
-            kestrel.Listen(IPAddress.Loopback, config.Port, listen => listen.UseHttps(serverCertificate)));
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, config.Port, listen =>
+            listen.UseHttps(https => https.ServerCertificateSelector = (_, _) => controller?._serverCertificate ?? serverCertificate)));
         var app = builder.Build();
         new Endpoints(config, ca, nextCa, dataFolder).Map(app);
         await app.StartAsync();
 
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-        return new StandInController(app, new Uri(address), ca.Fingerprint, dataFolder);
+        controller = new StandInController(app, new Uri(address), ca.Fingerprint, dataFolder, nextCa) { _serverCertificate = serverCertificate };
+        return controller;
     }
+
+    /// <summary>
+    /// From now on new TLS connections get a server certificate of the next CA (config createNextCa).
+    /// </summary>
+    public void RotateCa() => _serverCertificate = _nextCa.CreateServerCertificate();
 
     public async Task StopAsync()
     {

@@ -83,4 +83,23 @@ public class ControllerTests
         bed.ControllerApi.Initialize(bed.LoginData.ControllerUrl, bed.Certificates.CaCertificate);
         Assert.Throws<HttpUnauthorizedException>(() => bed.ControllerApi.RefreshClaimsToken());
     }
+
+    [Fact]
+    public async Task CaRotation_MovesToTheStoredNextCaAndRenewsTheVpnCertificate()
+    {
+        await using var bed = await LoginTestBed.StartAsync("local", config => config["createNextCa"] = true);
+        await SignInAsync(bed);
+        var logic = CreateLogic(bed);
+        await logic.ProcessAsync(Time.GetTimeInSecondsSinceStart());
+        var (caBefore, vpnCertificateBefore) = (bed.Certificates.CaCertificate, bed.Certificates.VpnCertificate);
+
+        bed.Controller.RotateCa();
+        bed.ControllerApi.ResetConnection();
+        bed.Tokens.ClaimsTokenValidity = TokenValidity.Expiring;
+        await logic.ProcessAsync(Time.GetTimeInSecondsSinceStart());
+
+        Assert.NotEqual(caBefore, bed.Certificates.CaCertificate);
+        Assert.NotEqual(vpnCertificateBefore, bed.Certificates.VpnCertificate);
+        Assert.Equal(TokenValidity.Valid, bed.Tokens.ClaimsTokenValidity);
+    }
 }

@@ -8,6 +8,7 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders.Handler;
@@ -31,7 +32,8 @@ internal sealed class LoginTestBed : IAsyncDisposable
         Storage = new SecureStorage(Path.Combine(folder, "client"));
         Tokens = new TokenProvider();
         Certificates = new CertificateProvider(Storage, Tokens);
-        ControllerApi = new ControllerApi(Storage, new SystemInformationProvider(), Certificates, Tokens, null,
+        var setup = new Client.Logic.Components.Setup.Setup(Path.Combine(folder, "client"), new SessionCollection(), Storage);
+        ControllerApi = new ControllerApi(Storage, new SystemInformationProvider(), Certificates, Tokens, setup,
             new NoDeviceClaims(), new OverrideSrcIpProvider(), 30);
         var loginApi = LoginApi = new ControllerLoginApi(ControllerApi, Certificates, Storage, Tokens, false);
         var url = new ControllerUrl(controller.Url, null);
@@ -53,7 +55,10 @@ internal sealed class LoginTestBed : IAsyncDisposable
     public ProviderHandlerFactory ProviderHandlers { get; }
     public LoginLogicFactory Factory { get; }
 
-    public static async Task<LoginTestBed> StartAsync(string providerName)
+    /// <summary>
+    /// configure may change the controller stand-in's settings.
+    /// </summary>
+    public static async Task<LoginTestBed> StartAsync(string providerName, Action<JsonNode>? configure = null)
     {
         var folder = Path.Combine(Path.GetTempPath(), "login-tests-" + Guid.NewGuid().ToString("N"));
         var root = AppContext.BaseDirectory;
@@ -65,6 +70,7 @@ internal sealed class LoginTestBed : IAsyncDisposable
         var config = JsonNode.Parse(File.ReadAllText(Path.Combine(root, "stubs", "Controller", "controller.json")))!;
         config["port"] = 0;
         config["dataFolder"] = Path.Combine(folder, "controller");
+        configure?.Invoke(config);
         Directory.CreateDirectory(folder);
         var configFile = Path.Combine(folder, "controller.json");
         File.WriteAllText(configFile, config.ToJsonString());
