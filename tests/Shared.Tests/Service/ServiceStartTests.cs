@@ -45,9 +45,16 @@ public class ServiceStartTests : IAsyncLifetime
         _controller = await StandInController.StartAsync(Write("controller.json", controller.ToJsonString()));
         _gateway = await StandInGateway.StartAsync(Write("gateway.json", $$"""{"port":{{gatewayPort}},"controllerDataFolder":"controller"}"""));
         _driver = await StandInVpnDriver.StartAsync(Write("driver.json", """{"port":0}"""));
+    }
 
+    /// <summary>
+    /// The service as Program starts it, with the VPN driver daemon or the in-process proxy, and a UI connected to it.
+    /// </summary>
+    private async Task StartServiceAsync(bool proxyMode = false)
+    {
         var port = FreePort();
-        var settings = ServiceSettings.Load(Write("service.json", $$"""{"dataFolder":"service","port":{{port}},"driverPort":{{_driver.Port}}}"""));
+        var settings = ServiceSettings.Load(Write("service.json",
+            $$"""{"dataFolder":"service","port":{{port}},"driverPort":{{_driver.Port}},"proxyMode":{{(proxyMode ? "true" : "false")}}}"""));
         var logicFactory = new LogicFactory(settings);
         _app = new App(logicFactory, new ServiceListenerFactory(logicFactory, port));
         _run = Task.Run(() => _app.RunUntilExit());
@@ -72,14 +79,14 @@ public class ServiceStartTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        if (!_run.IsCompleted)
+        if (_run is { IsCompleted: false })
         {
             await _ui.CallAsync("quit");
             await _run.WaitAsync(TimeSpan.FromSeconds(30));
         }
 
-        _ui.Dispose();
-        _app.Dispose();
+        _ui?.Dispose();
+        _app?.Dispose();
         await _driver.DisposeAsync();
         await _gateway.DisposeAsync();
         await _controller.StopAsync();
@@ -89,6 +96,7 @@ public class ServiceStartTests : IAsyncLifetime
     [Fact]
     public async Task Ready_IsAnsweredWithTheCurrentState()
     {
+        await StartServiceAsync();
         await _ui.CallAsync("ready", false);
 
         await UntilAsync(() => _state != null);
@@ -96,9 +104,12 @@ public class ServiceStartTests : IAsyncLifetime
         Assert.Empty(_state["profiles"]!.AsArray());
     }
 
-    [Fact]
-    public async Task SignsInFromAProvidedUrlToConnected_ThenLogsOut()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task SignsInFromAProvidedUrlToConnected_ThenLogsOut(bool proxyMode)
     {
+        await StartServiceAsync(proxyMode);
         await _ui.CallAsync("ready", false);
         await _ui.CallAsync("setProvidedUrl", $"{_controller.Url}?caFingerprint={_controller.CaFingerprint}&identityProvider=local");
         await UntilAsync(() => _state?["pendingActions"]!.AsArray().Any(a => (string)a!["type"] == "CredentialsLoginAction") == true);
@@ -115,6 +126,7 @@ public class ServiceStartTests : IAsyncLifetime
     [Fact]
     public async Task Quit_EndsRunUntilExit()
     {
+        await StartServiceAsync();
         await _ui.CallAsync("quit");
 
         await _run.WaitAsync(TimeSpan.FromSeconds(30));

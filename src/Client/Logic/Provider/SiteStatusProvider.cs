@@ -170,8 +170,9 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
 
     private Site CreateSite(EntitlementToken token)
     {
+        // A site without an SPA key gets no SPA configuration.
         var spa = _certificateProvider.GetSpa(token);
-        var site = SiteParser.CreateSite(token, new SpaConfigWithMode { Name = spa.Name, Key = spa.Key });
+        var site = SiteParser.CreateSite(token, spa.Key == null ? null : new SpaConfigWithMode { Name = spa.Name, Key = spa.Key });
         if (!_relayedGateways.TryGetValue(site.Id, out var gateways))
         {
             return site;
