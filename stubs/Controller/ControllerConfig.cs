@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Tokens.Contracts;
 
 namespace Shared.Stubs.Controller;
@@ -20,6 +21,9 @@ public class ControllerConfig
     [JsonPropertyName("onBoardingCookieDays")] public int OnBoardingCookieDays { get; set; } = 30;
     [JsonPropertyName("inactivityTimeoutMinutes")] public int InactivityTimeoutMinutes { get; set; }
     [JsonPropertyName("networkInactivityTimeoutEnabled")] public bool NetworkInactivityTimeoutEnabled { get; set; }
+    /// <summary>Sent with every authorization, as the controller's message of the day and profile configuration.</summary>
+    [JsonPropertyName("messageOfTheDay")] public string MessageOfTheDay { get; set; }
+    [JsonPropertyName("profileSettings")] public ProfileSettingsContract ProfileSettings { get; set; }
     [JsonPropertyName("users")] public List<User> Users { get; set; } = new();
     [JsonPropertyName("identityProviders")] public List<Provider> IdentityProviders { get; set; } = new();
     [JsonPropertyName("sites")] public List<Site> Sites { get; set; } = new();

@@ -16,9 +16,10 @@ public sealed class StandInController
     private readonly Ca _nextCa;
     private X509Certificate2 _serverCertificate;
 
-    private StandInController(WebApplication app, Uri url, string caFingerprint, string dataFolder, Ca nextCa)
+    private StandInController(WebApplication app, Uri url, string caFingerprint, string dataFolder, Ca nextCa, ControllerConfig config)
     {
         _app = app;
+        Config = config;
         _nextCa = nextCa;
         Url = url;
         CaFingerprint = caFingerprint;
@@ -28,6 +29,11 @@ public sealed class StandInController
     public Uri Url { get; }
     public string CaFingerprint { get; }
     public string DataFolder { get; }
+
+    /// <summary>
+    /// The loaded config; changes (e.g. profileSettings with links to this controller) apply to later requests.
+    /// </summary>
+    public ControllerConfig Config { get; }
 
     public static async Task<StandInController> StartAsync(string configFile)
     {
@@ -47,7 +53,7 @@ public sealed class StandInController
         await app.StartAsync();
 
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-        controller = new StandInController(app, new Uri(address), ca.Fingerprint, dataFolder, nextCa) { _serverCertificate = serverCertificate };
+        controller = new StandInController(app, new Uri(address), ca.Fingerprint, dataFolder, nextCa, config) { _serverCertificate = serverCertificate };
         return controller;
     }
 

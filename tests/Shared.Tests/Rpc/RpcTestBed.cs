@@ -45,10 +45,12 @@ internal sealed class RpcTestBed : IAsyncDisposable
     private Task _loop;
 
     public string ClientFolder => Path.Combine(_folder, "client");
+    public string ControllerFolder => Path.Combine(_folder, "controller");
     public StatusProvider StatusProvider { get; private set; }
     public SetupLogic SetupLogic { get; private set; }
     public SessionCollection Sessions { get; private set; }
     public StandInGateway Gateway => _gateway;
+    public StandInController Controller => _controller;
 
     public StandInVpnDriver Driver => _driver;
 
@@ -71,21 +73,16 @@ internal sealed class RpcTestBed : IAsyncDisposable
             root = Path.GetDirectoryName(root)!;
         }
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var gatewayPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-
         var config = JsonNode.Parse(File.ReadAllText(Path.Combine(root, "stubs", "Controller", "controller.json")))!;
         config["port"] = 0;
         config["dataFolder"] = Path.Combine(_folder, "controller");
-        config["sites"]![0]!["gateways"]![0]!["port"] = gatewayPort;
         configure?.Invoke(config);
         File.WriteAllText(Path.Combine(_folder, "controller.json"), config.ToJsonString());
-        File.WriteAllText(Path.Combine(_folder, "gateway.json"), $$"""{"port":{{gatewayPort}},"controllerDataFolder":"controller"}""");
+        File.WriteAllText(Path.Combine(_folder, "gateway.json"), """{"port":0,"controllerDataFolder":"controller"}""");
         File.WriteAllText(Path.Combine(_folder, "driver.json"), """{"port":0}""");
         _controller = await StandInController.StartAsync(Path.Combine(_folder, "controller.json"));
         _gateway = await StandInGateway.StartAsync(Path.Combine(_folder, "gateway.json"));
+        _controller.Config.Sites[0].Gateways[0].Port = _gateway.Port;
         _driver = await StandInVpnDriver.StartAsync(Path.Combine(_folder, "driver.json"));
     }
 

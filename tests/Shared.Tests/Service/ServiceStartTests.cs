@@ -37,13 +37,12 @@ public class ServiceStartTests : IAsyncLifetime
             root = Path.GetDirectoryName(root)!;
         }
 
-        var gatewayPort = FreePort();
         var controller = JsonNode.Parse(File.ReadAllText(Path.Combine(root, "stubs", "Controller", "controller.json")))!;
         controller["port"] = 0;
         controller["dataFolder"] = "controller";
-        controller["sites"]![0]!["gateways"]![0]!["port"] = gatewayPort;
         _controller = await StandInController.StartAsync(Write("controller.json", controller.ToJsonString()));
-        _gateway = await StandInGateway.StartAsync(Write("gateway.json", $$"""{"port":{{gatewayPort}},"controllerDataFolder":"controller"}"""));
+        _gateway = await StandInGateway.StartAsync(Write("gateway.json", """{"port":0,"controllerDataFolder":"controller"}"""));
+        _controller.Config.Sites[0].Gateways[0].Port = _gateway.Port;
         _driver = await StandInVpnDriver.StartAsync(Write("driver.json", """{"port":0}"""));
     }
 

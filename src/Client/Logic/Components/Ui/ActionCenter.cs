@@ -1,8 +1,8 @@
-using System.Diagnostics;
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Debug;
+using Shared.Utility;
 
 namespace Shared.Client.Logic.Components.Ui;
 
@@ -81,15 +81,14 @@ public class ActionCenter : IActionCenter
             return;
         }
 
-        var succeeded = true;
+        var succeeded = false;
         try
         {
-            using var process = Process.Start(new ProcessStartInfo(shortcut.Uri) { UseShellExecute = true });
+            succeeded = ProcessExecution.OpenUrl(shortcut.Uri);
         }
         catch (Exception e)
         {
             Log.Warn($"App shortcut '{id}' could not be launched: {e.Message}");
-            succeeded = false;
         }
 
         OnAppShortcutLaunched?.Invoke(shortcut.Uri, shortcut.Source, succeeded);
