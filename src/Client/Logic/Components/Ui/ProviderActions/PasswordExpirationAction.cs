@@ -1,12 +1,12 @@
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
 /// <summary>
-/// Warns that the password expires soon.
+/// Warns that the password expires soon; the UI acknowledges it like any message.
 /// </summary>
-public class PasswordExpirationAction : UserAction
+public class PasswordExpirationAction : DisplayMessageAction
 {
     public PasswordExpirationAction(string message, DateTime expires)
-        : base(Guid.NewGuid().ToString(), message, null, null, false)
+        : base(Guid.NewGuid().ToString(), message, null)
     {
         Expires = expires;
     }
