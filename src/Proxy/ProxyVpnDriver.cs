@@ -105,6 +105,9 @@ public class ProxyVpnDriver : IVpnDriver, IDisposable, IVpnDriverControlChannelC
         OutOfSync = false;
     }
 
+    /// <summary>
+    /// The proxy runs in-process and logs to the service's own log, so there is nothing extra to write.
+    /// </summary>
     public void LogExtraInfo()
     {
     }

@@ -35,9 +35,7 @@ public interface IVpnDriver
     void GatewayDisconnected(List<DisconnectedGateway> disconnectedGateways);
 
     /// <summary>
-    /// Asks the driver to write extra diagnostics to its log; drivers without any do nothing.
+    /// Asks the driver to write extra diagnostics to its log.
     /// </summary>
-    void LogExtraInfo()
-    {
-    }
+    void LogExtraInfo();
 }
