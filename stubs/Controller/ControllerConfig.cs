@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
+using Shared.Client.App;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Tokens.Contracts;
 
@@ -24,6 +25,13 @@ public class ControllerConfig
     /// <summary>Sent with every authorization, as the controller's message of the day and profile configuration.</summary>
     [JsonPropertyName("messageOfTheDay")] public string MessageOfTheDay { get; set; }
     [JsonPropertyName("profileSettings")] public ProfileSettingsContract ProfileSettings { get; set; }
+    /// <summary>Sent with every authorization when set: the client update, the controller's client settings, the trusted network's DNS suffix.</summary>
+    [JsonPropertyName("clientUpdateUrl")] public string ClientUpdateUrl { get; set; }
+    [JsonPropertyName("forceClientUpdate")] public bool ForceClientUpdate { get; set; }
+    [JsonPropertyName("clientSettings")] public ControllerDefinedClientSettings ClientSettings { get; set; }
+    [JsonPropertyName("trustedNetworkCheckDnsSuffix")] public string TrustedNetworkCheckDnsSuffix { get; set; }
+    /// <summary>Claim suffixes of the access conditions that ask for a reason: enter-password takes any non-empty text for them.</summary>
+    [JsonPropertyName("reasonClaimSuffixes")] public List<string> ReasonClaimSuffixes { get; set; } = new();
     [JsonPropertyName("users")] public List<User> Users { get; set; } = new();
     [JsonPropertyName("identityProviders")] public List<Provider> IdentityProviders { get; set; } = new();
     [JsonPropertyName("sites")] public List<Site> Sites { get; set; } = new();

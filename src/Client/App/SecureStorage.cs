@@ -18,6 +18,11 @@ public class SecureStorage : ISecureStorage
 
     public event Action OnReload;
 
+    /// <summary>
+    /// Raised with the storage's JSON, the blob SaveFromBlob reads, after each change is written.
+    /// </summary>
+    public event Action<string> OnSave;
+
     public SecureStorage(string dataFolder)
     {
         _path = Path.Combine(dataFolder, FileName);
@@ -131,7 +136,9 @@ public class SecureStorage : ISecureStorage
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         var temporaryPath = _path + ".tmp";
-        File.WriteAllText(temporaryPath, Serializer.ToJson(_data, Serializer.IndentedJson));
+        var json = Serializer.ToJson(_data, Serializer.IndentedJson);
+        File.WriteAllText(temporaryPath, json);
         File.Move(temporaryPath, _path, true);
+        OnSave?.Invoke(json);
     }
 }

@@ -20,6 +20,8 @@ public class SecureCertificate
 
     public string Id => _certificate.Thumbprint;
 
+    public string Name => _certificate.GetNameInfo(X509NameType.SimpleName, false);
+
     public string? Pin { get; set; }
 
     public void RemoveCertificatePin()

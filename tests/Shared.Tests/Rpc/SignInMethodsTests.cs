@@ -3,6 +3,7 @@ using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Stubs.Controller;
 using Shared.Tests.Login;
 using StreamJsonRpc;
 using Xunit;
@@ -101,5 +102,38 @@ public class SignInMethodsTests
         Assert.Null(bed.Pending<ProfileConfigurationUpdateAction>());
         await bed.WaitForAsync(() => bed.StatusProvider.ConnectionStatus == ConnectionStatus.Connected
                                      && bed.Sessions.CurrentSessionLogic.Profile.Name == "Office");
+    }
+
+    [Fact]
+    public async Task ProfilesGroupedByTheController_FailOverToTheFallback_WithoutARestart()
+    {
+        await using var bed = await RpcTestBed.StartAsync();
+        var preferred = await StandInController.StartAsync(Path.Combine(Path.GetDirectoryName(bed.ControllerFolder)!, "controller.json"));
+        preferred.Config.Sites[0].Gateways[0].Port = bed.Gateway.Port;
+        string Url(StandInController controller, string grouping = "") =>
+            $"{controller.Url}?caFingerprint={controller.CaFingerprint}&identityProvider=local{grouping}";
+        preferred.Config.ProfileSettings = new ProfileSettingsContract
+        {
+            ControlledByAdmin = true, Profiles = { Url(preferred, "&group=g&weight=1"), Url(bed.Controller, "&group=g&weight=0") }
+        };
+        var ui = bed.Connect();
+        Assert.True((await CallAsync(ui, "setProvidedUrl", Url(bed.Controller))).Success);
+        Assert.True((await CallAsync(ui, "setProvidedUrl", Url(preferred))).Success);
+        await bed.WaitForAsync(() => bed.Sessions.CurrentSessionLogic?.Profile.ControllerUrl.Url == preferred.Url
+                                     && bed.Pending<CredentialsLoginAction>() is { Authenticating: false });
+        Assert.True((await CallAsync(ui, "loginCredentials", "alice", "alice-password")).Success);
+        await bed.WaitForAsync(() => bed.Pending<ProfileConfigurationUpdateAction>() != null, 60);
+        Assert.True((await CallAsync(ui, "respondProfileConfigurationUpdate", bed.Pending<ProfileConfigurationUpdateAction>()!.Id)).Success);
+
+        // The sessions are rebuilt with the grouped profiles; the preferred one's controller then goes away.
+        await bed.WaitForAsync(() => bed.Sessions.CurrentSessionLogic?.Profile.Grouping?.Name == "g"
+                                     && bed.Pending<CredentialsLoginAction>() is { Authenticating: false });
+        await preferred.StopAsync();
+        Assert.True((await CallAsync(ui, "loginCredentials", "alice", "alice-password")).Success);
+
+        await bed.WaitForAsync(() => bed.Sessions.CurrentSessionLogic?.Profile.Grouping?.Weight == 0
+                                     && bed.Pending<CredentialsLoginAction>() is { Authenticating: false }, 60);
+        Assert.True((await CallAsync(ui, "loginCredentials", "alice", "alice-password")).Success);
+        await bed.WaitForAsync(() => bed.StatusProvider.ConnectionStatus == ConnectionStatus.Connected, 60);
     }
 }

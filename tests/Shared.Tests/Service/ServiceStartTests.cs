@@ -21,6 +21,7 @@ public class ServiceStartTests : IAsyncLifetime
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("service-tests-").FullName;
     private readonly ConcurrentQueue<string> _notifications = new();
+    private readonly ConcurrentQueue<string> _states = new();
     private StandInController _controller;
     private StandInGateway _gateway;
     private StandInVpnDriver _driver;
@@ -28,6 +29,8 @@ public class ServiceStartTests : IAsyncLifetime
     private Task _run;
     private UiClient _ui;
     private JsonNode _state;
+    private string _storedSettings;
+    private bool _web;
 
     public async Task InitializeAsync()
     {
@@ -46,17 +49,28 @@ public class ServiceStartTests : IAsyncLifetime
         _driver = await StandInVpnDriver.StartAsync(Write("driver.json", """{"port":0}"""));
     }
 
+    private string ProfileUrl => $"{_controller.Url}?caFingerprint={_controller.CaFingerprint}&identityProvider=local";
+
     /// <summary>
     /// The service as Program starts it, with the VPN driver daemon or the in-process proxy, and a UI connected to it.
+    /// A web client takes its profile from its data folder's settings.
     /// </summary>
-    private async Task StartServiceAsync(bool proxyMode = false)
+    private async Task StartServiceAsync(bool proxyMode = false, bool web = false, string dataFolder = "service")
     {
         var port = FreePort();
+        _web = web;
+        if (web)
+        {
+            Directory.CreateDirectory(Path.Combine(_folder, dataFolder));
+            Write(Path.Combine(dataFolder, "settings.json"), new JsonObject { ["defaultProfiles"] = new JsonArray(ProfileUrl) }.ToJsonString());
+        }
         var settings = ServiceSettings.Load(Write("service.json",
-            $$"""{"dataFolder":"service","port":{{port}},"driverPort":{{_driver.Port}},"proxyMode":{{(proxyMode ? "true" : "false")}}}"""));
+            $$"""{"dataFolder":"{{dataFolder}}","port":{{port}},"driverPort":{{_driver.Port}},"proxyMode":{{(proxyMode ? "true" : "false")}},"clientType":"{{(web ? "Web" : "Desktop")}}"}"""));
         var logicFactory = new LogicFactory(settings);
         _app = new App(logicFactory, new ServiceListenerFactory(logicFactory, port));
         _run = Task.Run(() => _app.RunUntilExit());
+        _ui = null;
+        _state = null;
         for (var i = 0; _ui == null; i++)
         {
             try
@@ -72,20 +86,14 @@ public class ServiceStartTests : IAsyncLifetime
         _ui.OnNotification += (method, parameters) =>
         {
             _notifications.Enqueue(method);
-            if (method == "currentState") _state = parameters![0];
+            if (method == "currentState") _states.Enqueue((_state = parameters![0]).ToJsonString());
+            if (method == "storedSettings") _storedSettings = (string)parameters![0];
         };
     }
 
     public async Task DisposeAsync()
     {
-        if (_run is { IsCompleted: false })
-        {
-            await _ui.CallAsync("quit");
-            await _run.WaitAsync(TimeSpan.FromSeconds(30));
-        }
-
-        _ui?.Dispose();
-        _app?.Dispose();
+        await StopServiceAsync();
         await _driver.DisposeAsync();
         await _gateway.DisposeAsync();
         await _controller.StopAsync();
@@ -110,8 +118,8 @@ public class ServiceStartTests : IAsyncLifetime
     {
         await StartServiceAsync(proxyMode);
         await _ui.CallAsync("ready", false);
-        await _ui.CallAsync("setProvidedUrl", $"{_controller.Url}?caFingerprint={_controller.CaFingerprint}&identityProvider=local");
-        await UntilAsync(() => _state?["pendingActions"]!.AsArray().Any(a => (string)a!["type"] == "CredentialsLoginAction") == true);
+        await _ui.CallAsync("setProvidedUrl", ProfileUrl);
+        await UntilAsync(() => Pending("CredentialsLoginAction") != null);
         Assert.Single(_state["profiles"]!.AsArray());
 
         await _ui.CallAsync("loginCredentials", "alice", "alice-password");
@@ -123,6 +131,38 @@ public class ServiceStartTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task OnBoardingStep_ShowsTheSecretAndOtpAuthUrl_AndNoPassword()
+    {
+        await StartServiceAsync();
+        await _ui.CallAsync("ready", false);
+        await _ui.CallAsync("setProvidedUrl", ProfileUrl);
+        await UntilAsync(() => Pending("CredentialsLoginAction") != null);
+
+        await _ui.CallAsync("loginCredentials", "bob", "bob-password");
+        await UntilAsync(() => Pending("OnBoardingOtpAction") != null);
+        var step = Pending("OnBoardingOtpAction")!;
+        Assert.Equal("JBSWY3DPEHPK3PXP", (string)step["secret"]);
+        Assert.StartsWith("otpauth://totp/", (string)step["otpAuthUrl"]);
+        Assert.DoesNotContain(_states, state => state.Contains("bob-password"));
+    }
+
+    [Fact]
+    public async Task WebClient_GetsStoredSettings_ThatRestoreAFreshService()
+    {
+        await StartServiceAsync(web: true);
+        await _ui.CallAsync("ready", false);
+        await UntilAsync(() => Pending("CredentialsLoginAction") != null);
+        await _ui.CallAsync("loginCredentials", "alice", "alice-password", true);
+        await UntilAsync(() => _storedSettings?.Contains("alice-password") == true);
+        var blob = _storedSettings;
+        await StopServiceAsync();
+
+        await StartServiceAsync(web: true, dataFolder: "fresh");
+        await _ui.CallAsync("ready", true, blob);
+        await UntilAsync(() => (string)_state?["connectionStatus"] == "Connected");
+    }
+
+    [Fact]
     public async Task Quit_EndsRunUntilExit()
     {
         await StartServiceAsync();
@@ -131,6 +171,24 @@ public class ServiceStartTests : IAsyncLifetime
         await _run.WaitAsync(TimeSpan.FromSeconds(30));
         await UntilAsync(() => _notifications.Contains("shutdown"));
     }
+
+    /// <summary>
+    /// A web UI may not quit the service: it ends with the program.
+    /// </summary>
+    private async Task StopServiceAsync()
+    {
+        if (_run is { IsCompleted: false } && !_web)
+        {
+            await _ui.CallAsync("quit");
+            await _run.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+
+        _ui?.Dispose();
+        _app?.Dispose();
+    }
+
+    private JsonNode? Pending(string type) =>
+        _state?["pendingActions"]!.AsArray().FirstOrDefault(action => (string)action!["type"] == type);
 
     private string Write(string name, string json)
     {

@@ -76,6 +76,11 @@ public class LogicFactory
         };
         StatusProvider = new StatusProvider(setupLogic, logPackageHandler, settingsManager, secureStorage, _systemInformation,
             appSettings, sessionCollection);
+        if (_settings.ClientType == ClientType.Web)
+        {
+            // A web UI keeps the secure storage: every change goes to it as storedSettings.
+            secureStorage.OnSave += StatusProvider.SendStoredSettings;
+        }
         var appConfig = new AppConfiguration
         {
             SettingsManager = settingsManager, SecureStorage = secureStorage, PlatformTools = new LinuxPlatformTools()

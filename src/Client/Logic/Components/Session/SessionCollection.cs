@@ -1,4 +1,6 @@
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Session;
 
@@ -49,7 +51,9 @@ public class SessionCollection
     }
 
     /// <summary>
-    /// A profile with the same id is replaced in the list; a session is queued only for a new one.
+    /// A profile with the same id is replaced in the list, and the selection with it; a session is queued for a
+    /// new profile, and replaces the session of one that changed in what its session is built from (e.g. grouped
+    /// by a collective).
     /// </summary>
     public void AddProfile(Profile profile)
     {
@@ -58,13 +62,33 @@ public class SessionCollection
             var index = _profiles.FindIndex(p => p.ExtractedId == profile.ExtractedId);
             if (index >= 0)
             {
+                if (SessionForm(_profiles[index]) != SessionForm(profile) && TryGetSessionLogic(profile, out var sessionLogic))
+                {
+                    _removals.Enqueue(sessionLogic);
+                    _additions.Add(profile);
+                }
+
                 _profiles[index] = profile;
+                if (SelectedProfile?.ExtractedId == profile.ExtractedId)
+                {
+                    SelectedProfile = profile;
+                }
                 return;
             }
 
             _profiles.Add(profile);
             _additions.Add(profile);
         }
+    }
+
+    /// <summary>
+    /// The stored form of the profile, without the collective that configures it, which no session uses.
+    /// </summary>
+    private static string SessionForm(Profile profile)
+    {
+        var contract = ProfileContract.From(profile);
+        contract.ConfiguringCollective = null;
+        return Serializer.ToJson(contract);
     }
 
     /// <summary>
@@ -180,19 +204,21 @@ public class SessionCollection
     }
 
     /// <summary>
-    /// As above, leaving out the given profile: another profile of its group comes before the rest.
+    /// As above, leaving out the given profile: its replacement, then another profile of its group comes
+    /// before the rest.
     /// </summary>
     public Profile? GetFirstPrioritizedProfile(Profile except)
     {
         lock (_lock)
         {
-            var others = _profiles.Where(p => p.ExtractedId != except.ExtractedId).ToList();
-            if (SelectedProfile != null && SelectedProfile.ExtractedId != except.ExtractedId)
+            var others = _profiles.Where(p => !ReferenceEquals(p, except)).ToList();
+            if (SelectedProfile != null && !ReferenceEquals(SelectedProfile, except))
             {
                 return SelectedProfile;
             }
 
-            return others.FirstOrDefault(p => except.Grouping != null && p.Grouping?.Name == except.Grouping.Name)
+            return others.FirstOrDefault(p => p.ExtractedId == except.ExtractedId)
+                   ?? others.FirstOrDefault(p => except.Grouping != null && p.Grouping?.Name == except.Grouping.Name)
                    ?? others.FirstOrDefault();
         }
     }
