@@ -1,10 +1,6 @@
-using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Shared.Client.Logic.Components.Gateway.Types;
@@ -12,6 +8,7 @@ using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Proxy;
 using Shared.Stubs.Gateway;
+using Shared.Tests.Vpn;
 using Shared.Utility.Json;
 using Shared.Vpn;
 using Xunit;
@@ -26,22 +23,16 @@ namespace Shared.Tests.Proxy;
 public class ProxyModeTests : IAsyncLifetime
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("h11-proxy-").FullName;
-    private readonly RSA _caKey = RSA.Create(2048);
     private readonly ConcurrentDictionary<string, SiteStatus> _statuses = new();
     private readonly ConcurrentQueue<SiteStatus> _history = new();
-    private X509Certificate2 _ca;
+    private TestCa _ca;
     private StandInGateway _gateway;
     private ProxyVpnDriver _driver;
     private string _ip4;
 
     public async Task InitializeAsync()
     {
-        var request = new CertificateRequest("CN=Test CA", _caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
-        _ca = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-        File.WriteAllText(Path.Combine(_folder, "ca.pem"), _ca.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(_folder, "ca.key.pem"), _caKey.ExportPkcs8PrivateKeyPem());
+        _ca = new TestCa(_folder);
         File.WriteAllText(Path.Combine(_folder, "gateway.json"), """{"port":0,"controllerDataFolder":"."}""");
         _gateway = await StandInGateway.StartAsync(Path.Combine(_folder, "gateway.json"));
 
@@ -105,11 +96,11 @@ public class ProxyModeTests : IAsyncLifetime
         await WaitForStatus("px-rpc", s => s.Status == "connected");
 
         // Over 100 bytes, so the client packs it; the gateway checks both tokens.
-        var claims = Sign("c1");
+        var claims = _ca.Sign("c1");
         var login = new JsonObject
         {
             ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "login",
-            ["params"] = new JsonObject { ["claimsToken"] = claims, ["entitlementToken"] = Sign("e1") }
+            ["params"] = new JsonObject { ["claimsToken"] = claims, ["entitlementToken"] = _ca.Sign("e1") }
         };
         Send("px-rpc", login.ToJsonString());
         var reply = await WaitFor(() => received.FirstOrDefault(m => (int?)m.Message["id"] == 1).Message);
@@ -210,7 +201,7 @@ public class ProxyModeTests : IAsyncLifetime
     private void Send(string siteId, string json) =>
         _driver.SendControlChannelMessage(new VpnDriverControlChannelMessageContract { SiteId = siteId, Message = JsonDocument.Parse(json) });
 
-    private SiteConfig Config(Site site) => new([site], CreateClientCertificate(), _ca.ExportCertificatePem());
+    private SiteConfig Config(Site site) => new([site], _ca.CreateClientCertificate(), _ca.Pem);
 
     private Task<SiteStatus> WaitForStatus(string site, Func<SiteStatus, bool> condition) =>
         WaitFor(() => _statuses.TryGetValue(site, out var status) && condition(status) ? status : null);
@@ -232,29 +223,5 @@ public class ProxyModeTests : IAsyncLifetime
         }
 
         throw new TimeoutException("The condition did not come true in 20 s.");
-    }
-
-    /// <summary>
-    /// An RS256 JWT signed with the CA key, valid for an hour.
-    /// </summary>
-    private string Sign(string tokenId)
-    {
-        var header = Base64Url.EncodeToString("""{"alg":"RS256","typ":"JWT"}"""u8);
-        var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { jti = tokenId, exp = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds() }));
-        var signature = _caKey.SignData(Encoding.ASCII.GetBytes(header + "." + payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return header + "." + payload + "." + Base64Url.EncodeToString(signature);
-    }
-
-    /// <summary>
-    /// Base64 PKCS#12 with the key, as the certificate provider holds the VPN certificate.
-    /// </summary>
-    private string CreateClientCertificate()
-    {
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=user", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.2")], false));
-        using var certificate = request.Create(_ca, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(1), [1, 2, 3, 4]);
-        using var withKey = certificate.CopyWithPrivateKey(key);
-        return Convert.ToBase64String(withKey.Export(X509ContentType.Pkcs12));
     }
 }

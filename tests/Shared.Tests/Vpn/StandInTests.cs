@@ -1,9 +1,4 @@
-using System.Buffers.Text;
 using System.Net;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientApps;
@@ -29,20 +24,14 @@ namespace Shared.Tests.Vpn;
 public class StandInTests : IAsyncLifetime
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("h7-vpn-").FullName;
-    private readonly RSA _caKey = RSA.Create(2048);
     private readonly FakeRemedyConsumer _remedies = new();
-    private X509Certificate2 _ca;
+    private TestCa _ca;
     private StandInGateway _gateway;
     private StandInVpnDriver _driver;
 
     public async Task InitializeAsync()
     {
-        var request = new CertificateRequest("CN=Test CA", _caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
-        _ca = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-        File.WriteAllText(Path.Combine(_folder, "ca.pem"), _ca.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(_folder, "ca.key.pem"), _caKey.ExportPkcs8PrivateKeyPem());
+        _ca = new TestCa(_folder);
         File.WriteAllText(Path.Combine(_folder, "gateway.json"), """{"port":0,"controllerDataFolder":"."}""");
         File.WriteAllText(Path.Combine(_folder, "driver.json"), """{"port":0}""");
 
@@ -62,7 +51,7 @@ public class StandInTests : IAsyncLifetime
     {
         var logins = 0;
         _gateway.RequestReceived += (method, _) => logins += method == "login" ? 1 : 0;
-        var tokens = new TokenProvider { ClaimsToken = new ClaimsToken(Sign("c1"), new ClaimsTokenInfo { TokenId = "c1" }) };
+        var tokens = new TokenProvider { ClaimsToken = new ClaimsToken(_ca.Sign("c1"), new ClaimsTokenInfo { TokenId = "c1" }) };
         var site = new SiteInfo
         {
             Name = "site1", ApiVersion = 3,
@@ -72,10 +61,10 @@ public class StandInTests : IAsyncLifetime
         {
             Tokens = new List<EntitlementToken>
             {
-                new(Sign("e1"), new TokenInfo("e1", null, "10.0.0.2", null), site, new SiteEntitlements("site1", new List<EntitlementContract>()))
+                new(_ca.Sign("e1"), new TokenInfo("e1", null, "10.0.0.2", null), site, new SiteEntitlements("site1", new List<EntitlementContract>()))
             }
         };
-        var certificates = new FakeCertificateProvider { VpnCertificate = CreateClientCertificate(), CaCertificate = _ca.ExportCertificatePem() };
+        var certificates = new FakeCertificateProvider { VpnCertificate = _ca.CreateClientCertificate(), CaCertificate = _ca.Pem };
         var sites = new SiteStatusProvider(tokens, certificates);
         sites.UpdateSiteConfig();
         var vpnDriver = new JsonRpcVpnDriver(new VpnDriverCommunication(new SocketTextCommunicationFactory(new IPEndPoint(IPAddress.Loopback, _driver.Port))));
@@ -105,29 +94,5 @@ public class StandInTests : IAsyncLifetime
         }
         Assert.Equal("Hello from the gateway", Assert.IsType<RemedyDisplayMessage>(Assert.Single(_remedies.Consumed)).Message);
         driverLogic.Dispose();
-    }
-
-    /// <summary>
-    /// An RS256 JWT signed with the CA key, valid for an hour.
-    /// </summary>
-    private string Sign(string tokenId)
-    {
-        var header = Base64Url.EncodeToString("""{"alg":"RS256","typ":"JWT"}"""u8);
-        var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { jti = tokenId, exp = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds() }));
-        var signature = _caKey.SignData(Encoding.ASCII.GetBytes(header + "." + payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return header + "." + payload + "." + Base64Url.EncodeToString(signature);
-    }
-
-    /// <summary>
-    /// Base64 PKCS#12 with the key, as the certificate provider holds the VPN certificate.
-    /// </summary>
-    private string CreateClientCertificate()
-    {
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=user", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.2") }, false));
-        using var certificate = request.Create(_ca, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(1), new byte[] { 1, 2, 3, 4 });
-        using var withKey = certificate.CopyWithPrivateKey(key);
-        return Convert.ToBase64String(withKey.Export(X509ContentType.Pkcs12));
     }
 }
