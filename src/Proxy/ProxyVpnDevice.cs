@@ -70,6 +70,10 @@ public class ProxyVpnDevice : IVpnDevice
     private string _enforcePacScript = string.Empty;
     private bool _redeploying = false;
     private bool _keepConnecting = true;
+    /// <summary>
+    /// Connect threads that have not ended yet.
+    /// </summary>
+    private int _connectingSites;
     private readonly nint _proxyPtr = IntPtr.Zero;
     private readonly Thread _sdpProxyThread = null;
     /// <summary>
@@ -517,6 +521,9 @@ public class ProxyVpnDevice : IVpnDevice
             lock (_sites)
             {
                 _sites.Statuses.Clear();
+            }
+            lock (_vpnProxySites)
+            {
                 _vpnProxySites.Clear();
             }
 
@@ -605,14 +612,20 @@ public class ProxyVpnDevice : IVpnDevice
         bool waitSync = true;
 
         // DNS setup waits until at least one site has connected and registered in _vpnProxySites,
-        // polling every 500 ms.
+        // polling every 500 ms. It stops waiting once no site is left connecting or on logout.
         while (waitSync)
         {
             lock (_vpnProxySites)
             {
-                waitSync = _vpnProxySites.Count == 0;
+                waitSync = _vpnProxySites.Count == 0 && _connectingSites > 0 && _keepConnecting;
             }
             Thread.Sleep(500);
+        }
+
+        if (_vpnDeployment == null)
+        {
+            _proxyPacUpdateDisabled = false;
+            return;
         }
 
         bool dns_rewriter = false;
@@ -650,6 +663,13 @@ public class ProxyVpnDevice : IVpnDevice
 
                     // skip the dots of the IPv4 server address
                     while (nDomainsSlash < 4 && (indexSlash = domain.IndexOf('.', indexSlash + 1)) != -1) nDomainsSlash++;
+
+                    // Without a dot after the address there is no domain, and the entry is skipped.
+                    if (indexSlash == -1)
+                    {
+                        Log.Warn($"Invalid DNS Search Domain: {domain}");
+                        continue;
+                    }
 
                     dom = domain.Substring(indexSlash + 1);
                     server = domain.Substring(index, indexSlash - index);
@@ -782,9 +802,17 @@ public class ProxyVpnDevice : IVpnDevice
             Log.Info($"Reconnecting to Site: '{site.Name}'");
         }
 
+        Interlocked.Increment(ref _connectingSites);
         Thread connectThread = new Thread(() =>
         {
-            ConnectSite(site);
+            try
+            {
+                ConnectSite(site);
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _connectingSites);
+            }
         })
         { IsBackground = true };
         connectThread.Start();

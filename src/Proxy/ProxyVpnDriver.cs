@@ -98,11 +98,15 @@ public class ProxyVpnDriver : IVpnDriver, IDisposable, IVpnDriverControlChannelC
         var json = SiteConfigToDeploy.ConvertToVpnDeployment(siteConfig).ToJson();
         Log.Debug($"Deploying '{json}'.");
         
-        // The returned value is discarded, so OutOfSync is cleared once Deploy has been started,
-        // without waiting for its result.
-        _ = _proxyVpnDevice.Deploy(json, _siteConfig.ClientCertificateP12, _siteConfig.CaCert);
-
+        // OutOfSync is cleared once Deploy has been started, without waiting for its result. A
+        // deploy that fails sets it again and forgets the config, so the next pass deploys it anew.
         OutOfSync = false;
+        _ = _proxyVpnDevice.Deploy(json, _siteConfig.ClientCertificateP12, _siteConfig.CaCert).ContinueWith(deploy =>
+        {
+            Log.Warn($"Deploying the site config failed: {deploy.Exception?.GetBaseException().Message}");
+            _siteConfig = null;
+            OutOfSync = true;
+        }, TaskContinuationOptions.OnlyOnFaulted);
     }
 
     /// <summary>

@@ -497,7 +497,7 @@ namespace Shared.Proxy
                     break;
                     }
                 case VpnSubTypeFragment:
-                    if (message_len <= CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE)
+                    if (message_len <= CTRL_FRAGMENT_HDR_SIZE)
                     {
                         // Too short to be a fragment
                         Log.Debug(_debugName.CreateCallerLog("Too short fragment"));
@@ -511,7 +511,7 @@ namespace Shared.Proxy
                     // Bytes 6 to 9 hold, big-endian, how many payload bytes still follow after
                     // this fragment, so the last fragment carries 0.
                     var curLen = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
-                    var nowLen = (uint)(message_len - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                    var nowLen = (uint)(message_len - CTRL_FRAGMENT_HDR_SIZE);
                     // The first fragment fixes the subtype, compression and total size for the
                     // whole message. Later fragments are only checked against these while
                     // fragmentPacketPos is non-zero.
@@ -765,7 +765,7 @@ namespace Shared.Proxy
                     packet[2] = (byte) ((block + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     packet[3] = (byte) ((block + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     packet[4] = VpnSubTypeJsonRpc;
-                    packet[5] = ZlibCompression;
+                    packet[5] = pkt[CTRL_MSG_HDR_SIZE];
                     // Bytes 6 to 9 carry how much is left after this block. Example: 150000 bytes
                     // go out as 65529, 65529 and 18942 bytes, with 84471, 18942 and 0 left.
                     var after = len - before - block;

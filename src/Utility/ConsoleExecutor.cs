@@ -36,17 +36,15 @@ namespace Shared.Utility
                 commandLineParameterArgument = "/C";
             }
 
-            // The command is wrapped in double quotes and handed to the platform shell as a single
-            // argument.
-            return await ExecuteAsync(fileName: fileName, arguments: $"{commandLineParameterArgument} \"{arguments}\"", timeoutMilliseconds: timeoutMilliseconds);
+            // The command is handed to the platform shell as a single argument.
+            return await ExecuteAsync(fileName: fileName, argumentList: [commandLineParameterArgument, arguments], timeoutMilliseconds: timeoutMilliseconds);
         }
-        public static async Task<ProcessResult> ExecuteAsync(string fileName, string arguments, int timeoutMilliseconds = 10000)
+        public static async Task<ProcessResult> ExecuteAsync(string fileName, IReadOnlyList<string> argumentList, int timeoutMilliseconds = 10000)
         {
+            var arguments = string.Join(" ", argumentList);
             Log.Debug($"Running '''{fileName} {arguments}''' with timeout {timeoutMilliseconds}ms.");
-            var startInfo = new ProcessStartInfo()
+            var startInfo = new ProcessStartInfo(fileName, argumentList)
             {
-                FileName = fileName,
-                Arguments = arguments,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,

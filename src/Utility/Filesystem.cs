@@ -226,7 +226,7 @@ namespace Shared.Utility
             }
 
             foreach (var subDirInfo in dirInfo.GetDirectories()) {
-                clean = clean && RemoveFolder(subDirInfo.FullName);
+                clean = RemoveFolder(subDirInfo.FullName) && clean;
                 try {
                     if (Directory.Exists(subDirInfo.FullName)) subDirInfo.Delete();
                 } catch (Exception e) {

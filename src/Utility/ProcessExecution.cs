@@ -25,7 +25,7 @@ namespace Shared.Utility
                     UseShellExecute = true,
                     ErrorDialog = true
                 };
-                var p = Process.Start(startInfo);
+                using var p = Process.Start(startInfo);
                 // Process.Start may return null when no new process is started, and then the
                 // result is false.
                 return p != null;
@@ -47,7 +47,7 @@ namespace Shared.Utility
                 foreach (var arg in arguments) {
                     startInfo.ArgumentList.Add(arg);
                 }
-                var p = Process.Start(startInfo);
+                using var p = Process.Start(startInfo);
                 return p != null;
             } catch (System.ComponentModel.Win32Exception e) {
                 Log.Error($"Something went wrong when launching URL '{string.Join(" ", arguments)}' with message '{e.Message}'");
@@ -96,10 +96,10 @@ namespace Shared.Utility
                 p.BeginOutputReadLine();
                 p.BeginErrorReadLine();
                 
-                if (p.WaitForExit(timeout)) {
-                    // The wait for the final output is capped at half the timeout. With the
-                    // default of 5000 ms, that is up to 2500 ms more.
-                    outputWaitHandle.Wait(timeout / 2);
+                // The wait for the final output is capped at half the timeout. With the default
+                // of 5000 ms, that is up to 2500 ms more; output not finished by then counts as a
+                // timeout.
+                if (p.WaitForExit(timeout) && outputWaitHandle.Wait(timeout / 2)) {
 
                     sw.Stop();
 

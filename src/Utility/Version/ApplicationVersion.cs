@@ -30,9 +30,9 @@ namespace Shared.Utility.Version {
             if (assembly == null) {
                 return new ApplicationVersion("Evsatix SDP Service", "0.0.0");
             }
-            // Name is the full assembly display name, including version and culture. Version is
-            // null when the informational attribute is absent.
-            return new ApplicationVersion(assembly.FullName, assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion);
+            // Name is the simple assembly name. Version is null when the informational attribute
+            // is absent.
+            return new ApplicationVersion(assembly.GetName().Name, assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion);
         }
     }
 }

@@ -55,5 +55,10 @@ public class OnDemandClaimAndTimingTests
             Thread.Sleep(10);
 
         Assert.True(monitor.SleepDetected());
+
+        // Monitoring starts again after the thread ended by itself.
+        monitor.Stop();
+        monitor.Start();
+        Assert.False(monitor.SleepDetected());
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Shared.Client.Logic.Components.Gateway.Types;
@@ -196,6 +197,40 @@ public class ProxyModeTests : IAsyncLifetime
         Assert.NotEqual(first, second.GatewayId);
         var registered = await WaitFor(() => SdpProxyWrapper.FindGateway("px-health"));
         Assert.NotEqual(tunnel, registered.Tunnel);
+    }
+
+    [Fact]
+    public async Task FragmentedMessagesFromTheGatewayAreReassembled()
+    {
+        var device = new ProxyVpnDevice(new NullProxyAutoConfig());
+        var received = new TaskCompletionSource<JsonNode>();
+        device.OnControlChannelMessageReceived += (_, message) => received.TrySetResult(JsonNode.Parse(Serializer.ToJson(message)));
+        var site = new VpnProxySite(new VpnSite { Name = "px-fragments" }, device);
+
+        // Over 65535 bytes, so it comes as fragments of at most 65529 bytes: [250, 8, length BE16,
+        // subtype, compression, bytes left after this one BE32, data]. The last one carries 3 bytes.
+        var text = new string('x', 2 * 65529 + 3 - 68);
+        var data = Encoding.UTF8.GetBytes(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = "display-message", ["params"] = new JsonObject { ["message"] = text } }.ToJsonString());
+        for (var sent = 0; sent < data.Length;)
+        {
+            var block = Math.Min(65529, data.Length - sent);
+            var left = data.Length - sent - block;
+            byte[] packet = [250, 8, (byte)((block + 6) >> 8), (byte)(block + 6), 7, 0, (byte)(left >> 24), (byte)(left >> 16), (byte)(left >> 8), (byte)left, .. data.AsSpan(sent, block)];
+            site.HandleControlPacket(packet, packet.Length, true);
+            sent += block;
+        }
+
+        Assert.Equal(text, (string)(await received.Task.WaitAsync(TimeSpan.FromSeconds(5)))["params"]["message"]);
+    }
+
+    [Fact]
+    public async Task ADeploymentWithoutSitesAndAServerOnlyDnsEntryFinishes()
+    {
+        var device = new ProxyVpnDevice(new NullProxyAutoConfig());
+        var deployment = new VpnDeployment { SearchDomains = ["dns.server.10.0.0.53", "dns.server.10.0.0.53.corp"] };
+
+        await device.Deploy(deployment.ToJson(), _ca.CreateClientCertificate(), _ca.Pem).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(device.IsRedeploying);
     }
 
     private void Send(string siteId, string json) =>

@@ -1,7 +1,9 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -74,6 +76,8 @@ public class EmpowerRpcServiceTests
         await SignInAsync(bed);
 
         Assert.Empty(bed.StatusProvider.GetPendingConsumerActions());
+        // With the driver in sync and the gateway logged in, nothing is left to do.
+        await bed.WaitForAsync(() => ((SessionLogic)bed.Sessions.CurrentSessionLogic!).Status == LogicStatus.Idle);
     }
 
     [Fact]
@@ -120,6 +124,8 @@ public class EmpowerRpcServiceTests
         await ui.InvokeAsync("logout");
         await bed.WaitForAsync(() => bed.Pending<CredentialsLoginAction>() != null);
         Assert.Equal(ConnectionStatus.Idle, bed.StatusProvider.ConnectionStatus);
+        // Before the next sign-in there is nothing but the session details to resume.
+        await ui.InvokeAsync("resume");
     }
 
     [Fact]

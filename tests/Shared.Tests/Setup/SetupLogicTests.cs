@@ -118,6 +118,17 @@ public sealed class SetupLogicTests : IAsyncLifetime
     }
 
     [Fact]
+    public void AReloadForTheWeb_RunsTheTasksQueuedBeforeIt()
+    {
+        var awaiter = _setupLogic.CreateNewProfileAsync(Url("local", "Office"));
+        _setupLogic.ReloadProfilesForWebAsync();
+        Process();
+
+        Assert.True(awaiter.IsCompleted);
+        Assert.Equal("Office", Assert.Single(_setupLogic.ListProfiles()).Name);
+    }
+
+    [Fact]
     public void AProfileWithoutAName_IsNamedAfterHostAndProvider_AndSurvivesARestart()
     {
         var profile = Create(Url("saml"));

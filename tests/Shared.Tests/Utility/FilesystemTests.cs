@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using Shared.Utility;
 using Xunit;
@@ -38,6 +39,31 @@ public class FilesystemTests : IDisposable
 
         Assert.True(Filesystem.RemoveFolder(target));
         Assert.False(Directory.Exists(target));
+    }
+
+    [Fact]
+    public void RemoveFilesInFolder_EmptiesLaterFoldersAfterAFileThatStays()
+    {
+        var folder = Path.Combine(_root, "clear");
+        Directory.CreateDirectory(Path.Combine(folder, "sub"));
+        File.WriteAllText(Path.Combine(folder, "sub", "a.txt"), "a");
+        var locked = Path.Combine(folder, "locked.txt");
+        File.WriteAllText(locked, "x");
+        // An immutable file cannot be deleted, not even by root.
+        if (Process.Start("chattr", ["+i", locked]) is not { } chattr || !chattr.WaitForExit(5000) || chattr.ExitCode != 0)
+        {
+            return;
+        }
+
+        try
+        {
+            Assert.False(Filesystem.RemoveFilesInFolder(folder));
+            Assert.False(Directory.Exists(Path.Combine(folder, "sub")));
+        }
+        finally
+        {
+            Process.Start("chattr", ["-i", locked]).WaitForExit();
+        }
     }
 
     [Fact]

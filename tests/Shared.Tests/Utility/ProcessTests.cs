@@ -21,6 +21,8 @@ public class ProcessTests
         Assert.Equal("out", result.StandardOutput);
         Assert.Equal("err", result.StandardError);
         Assert.False(result.TimedOut);
+        // The command reaches the shell whole, its own quotes included.
+        Assert.Equal("a  b", (await ConsoleExecutor.ExecuteShellAsync("echo \"a  b\"")).StandardOutput);
     }
 
     [Fact]

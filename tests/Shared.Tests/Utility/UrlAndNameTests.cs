@@ -1,5 +1,6 @@
 using Shared.Utility;
 using Shared.Utility.Url;
+using Shared.Utility.Version;
 using Xunit;
 
 namespace Shared.Tests.Utility;
@@ -25,4 +26,8 @@ public class UrlAndNameTests
         Assert.Equal(new[] { ("CN", @"a\,b"), ("O", "x"), ("O", "y") }, pairs.Select(p => (p.Key, p.Value)));
         Assert.Equal(new[] { "u1", "u2" }, DistinguishedNameParsing.GetCns("CN=u1,OU=t,CN=u2"));
     }
+
+    [Fact]
+    public void ApplicationVersion_IsNamedAfterTheEntryAssemblyAlone() =>
+        Assert.Equal(System.Reflection.Assembly.GetEntryAssembly()!.GetName().Name, ApplicationVersion.Current().Name);
 }

@@ -45,6 +45,58 @@ public class ControlChannelTests
         Assert.Equal(3, (int)login["version"]);
     }
 
+    [Fact]
+    public async Task WaitsForTheClaimsTokenBeforeLoggingIn()
+    {
+        _tokens.ClaimsToken = null;
+        Assert.False(await ProcessUntilAsync(() => _logic.IsConnected, 20));
+        Assert.Empty(_gateway.RequestsOf("login"));
+
+        _tokens.AuthenticationData = NewClaims("claims-jwt-2");
+        Assert.True(await ProcessUntilAsync(() => _logic.IsConnected));
+        Assert.Equal("claims-jwt-2", (string)Assert.Single(_gateway.RequestsOf("login"))["claimsToken"]);
+    }
+
+    [Fact]
+    public async Task ALoginLeftUnansweredTimesOutAndIsSentAgain()
+    {
+        _gateway.Silent = true;
+        Assert.True(await ProcessUntilAsync(() => _gateway.RequestsOf("login").Count == 1));
+        _gateway.Silent = false;
+
+        // After the 30 s request timeout.
+        Assert.True(await ProcessUntilAsync(() => _logic.IsConnected, 2500));
+        Assert.Equal(2, _gateway.RequestsOf("login").Count);
+    }
+
+    [Fact]
+    public async Task UnreachableSitesAreSentAfterTheirWait()
+    {
+        Assert.True(await ProcessUntilAsync(() => _logic.IsConnected));
+
+        _logic.NotifySitesUnreachableUpdated(["site2"]);
+        _logic.Process(new Time(_now));
+        await Task.Delay(100);
+        Assert.Empty(_gateway.RequestsOf("unreachable-sites"));
+
+        Assert.True(await ProcessUntilAsync(() => _gateway.RequestsOf("unreachable-sites").Count == 1));
+        Assert.Equal("site2", (string)_gateway.RequestsOf("unreachable-sites")[0]["sites"][0]);
+    }
+
+    [Fact]
+    public async Task TextInPiecesIsSentMessageByMessage()
+    {
+        var carrier = new LoopbackCarrier();
+        var gatewayEnd = carrier.GatewayEndFor("site2");
+        using var channel = new VpnDriverControlChannel(carrier, "site2");
+
+        channel.SendMessage("{\"a\":1}\n{\"b\"");
+        channel.SendMessage(":2}\n");
+
+        Assert.Equal("{\"a\":1}", await gatewayEnd.ReadMessageAsync());
+        Assert.Equal("{\"b\":2}", await gatewayEnd.ReadMessageAsync());
+    }
+
     [Theory]
     [InlineData(5)] // claims token expired
     [InlineData(8)] // claims token revoked

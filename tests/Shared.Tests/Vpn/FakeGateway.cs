@@ -29,13 +29,22 @@ public class FakeGateway
     /// </summary>
     public ConcurrentQueue<int> Errors { get; } = new();
 
+    /// <summary>
+    /// While set, requests are answered only by the cancellation the client asks for.
+    /// </summary>
+    public bool Silent { get; set; }
+
     public List<JsonNode> RequestsOf(string method) => Requests.Where(r => r.Method == method).Select(r => r.Params).ToList();
 
     public Task PushAsync(string method, object parameters) => _rpc.NotifyWithParameterObjectAsync(method, parameters);
 
-    private bool Answer(string method, JsonNode parameters)
+    private async Task<bool> Answer(string method, JsonNode parameters, CancellationToken cancellationToken)
     {
         Requests.Enqueue((method, parameters));
+        if (Silent)
+        {
+            await Task.Delay(Timeout.Infinite, cancellationToken);
+        }
         if (Errors.TryDequeue(out var code))
         {
             throw new LocalRpcException($"error {code}") { ErrorCode = code };
@@ -50,12 +59,12 @@ public class FakeGateway
         public Target(FakeGateway gateway) => _gateway = gateway;
 
         [JsonRpcMethod("login", UseSingleObjectParameterDeserialization = true)]
-        public bool Login(JsonNode parameters) => _gateway.Answer("login", parameters);
+        public Task<bool> Login(JsonNode parameters, CancellationToken cancellationToken) => _gateway.Answer("login", parameters, cancellationToken);
 
         [JsonRpcMethod("update-tokens", UseSingleObjectParameterDeserialization = true)]
-        public bool UpdateTokens(JsonNode parameters) => _gateway.Answer("update-tokens", parameters);
+        public Task<bool> UpdateTokens(JsonNode parameters, CancellationToken cancellationToken) => _gateway.Answer("update-tokens", parameters, cancellationToken);
 
         [JsonRpcMethod("unreachable-sites", UseSingleObjectParameterDeserialization = true)]
-        public bool UnreachableSites(JsonNode parameters) => _gateway.Answer("unreachable-sites", parameters);
+        public Task<bool> UnreachableSites(JsonNode parameters, CancellationToken cancellationToken) => _gateway.Answer("unreachable-sites", parameters, cancellationToken);
     }
 }

@@ -101,7 +101,11 @@ public class TimingMonitor : IDisposable
         Thread thread = _monitoringThread;
 
         if (thread == null || !thread.IsAlive)
+        {
+            // A thread that ended by itself, such as after a detected sleep, is cleared too.
+            _monitoringThread = null;
             return;
+        }
 
         _stopRequested = true;
 

@@ -118,11 +118,13 @@ public class ControlChannelClient : IControlChannelClient, IDisposable
         data.Version = _apiVersion;
         ControlChannelRequestHandler handler = new(_debugName);
 
-        using CancellationTokenSource cancel = CommunicationHelper.GetTimeoutTokenSource();
+        // The timeout source lives until the call ends, so the timeout can cancel it.
+        CancellationTokenSource cancel = CommunicationHelper.GetTimeoutTokenSource();
         // The handler is returned before the call finishes. CancellationToken.None makes the
         // continuation run for every outcome, so the handler always receives exactly one result.
         _rpc.InvokeWithParameterObjectAsync<T>(method, data, cancel.Token).ContinueWith(task =>
         {
+            cancel.Dispose();
             Log.Debug(_debugName.CreateCallerLog($"Request '{method}' completed."));
 
             if (task.IsFaulted)

@@ -95,7 +95,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
                         if (bytes.All(x => x == 0) // unspecified - all zeros.
                             || ip == "::1" // loopback.
                             || (bytes[0] == 0xfe && (bytes[1] & 0xc0) == 0x80) // link-local.
-                            || ip.StartsWith("2001::")) // TEREDO.
+                            || (bytes[0] == 0x20 && bytes[1] == 0x01 && bytes[2] == 0 && bytes[3] == 0)) // TEREDO.
                             continue;
                     }
                     else

@@ -388,7 +388,7 @@ namespace Shared.Client.Logic.Components.Gateway
                 // unreachable-site timer.
                 if (_pendingUnreachableSites.Any())
                 {
-                    if (_unreachableSiteTimer.TimeoutBehavior == RetryTimer.Behavior.Normal)
+                    if (_unreachableSiteTimer.TimeoutBehavior == RetryTimer.Behavior.Inactive)
                     {
                         _unreachableSiteTimer.RestartTimer(currentTime, RetryTimer.Behavior.Normal);
                         return ProcessResult.Success;
@@ -436,9 +436,10 @@ namespace Shared.Client.Logic.Components.Gateway
             {
                 _loginRequestHandler = CreateLoginRequest(controlChannelClient);
             }
+            // No claims token yet: nothing was sent, so the next pass tries again.
             if (_loginRequestHandler == null)
             {
-                return ProcessResult.Success;
+                return ProcessResult.Continue;
             }
             // The request is still in flight. The handler is kept so the next pass polls it.
             if (!_loginRequestHandler.ResultCollected())

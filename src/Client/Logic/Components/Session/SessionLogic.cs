@@ -152,7 +152,7 @@ namespace Shared.Client.Logic.Components.Session
                     return LogicStatus.Working;
                 }
 
-                if (_sitesLogic.Status != SitesLogicStatus.Idle)
+                if (_sitesLogic.Status == SitesLogicStatus.Idle)
                 {
                     return LogicStatus.Idle;
                 }
@@ -266,6 +266,9 @@ namespace Shared.Client.Logic.Components.Session
             _sitesLogic?.Dispose();
             _siteStatusProvider?.Dispose();
             _vpnDriverLogic?.Dispose();
+            _deviceNetworkLogic?.Dispose();
+            _clientAppLogic?.Dispose();
+            _userActionLifeCycleLogic?.Dispose();
 
             _controllerLoginApi.Dispose();
 
@@ -501,7 +504,7 @@ namespace Shared.Client.Logic.Components.Session
 
         private void HandleDeviceClaimsNeedUpdate()
         {
-            _controllerLogic.ForceDeviceClaimUpdate();
+            _controllerLogic?.ForceDeviceClaimUpdate();
             // Marking entitlement tokens expired makes them be fetched again along with the new
             // device claims.
             _tokenProvider.EntitlementTokensValidity = TokenValidity.Expired;
@@ -560,8 +563,7 @@ namespace Shared.Client.Logic.Components.Session
         {
             if (!succeeded)
             {
-                _userActionLifeCycleLogic
-                    .ConsumeAsync(new UnsupportedShortcutConsumable(source))
+                AddConsumableAsync(new UnsupportedShortcutConsumable(source))
                     .GetAwaiter().GetResult();
             }
         }

@@ -610,9 +610,6 @@ public class SetupLogic
             return;
         }
 
-        // Pending tasks are dropped without running.
-        _taskProcessingQueue.Clear();
-
         OnSetupWillBeUpdated?.Invoke();
 
         var task = new Task(() =>

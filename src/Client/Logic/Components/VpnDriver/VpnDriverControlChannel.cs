@@ -133,10 +133,10 @@ namespace Shared.Client.Logic.Components.VpnDriver
                     return;
                 }
 
-                var buffer = _sendBuffer;
-                // The buffer is cleared before parsing, so text that fails to parse is dropped
-                // instead of blocking later messages.
-                _sendBuffer = "";
+                // The first complete message is taken out before parsing, so text that fails to
+                // parse is dropped instead of blocking later messages. Text after it is kept.
+                var buffer = _sendBuffer.Substring(0, _sendBuffer.IndexOf('\n') + 1);
+                _sendBuffer = _sendBuffer.Substring(buffer.Length);
 
                 var controlChannelMessageObject = JsonDocument.Parse(buffer);
                 var contract = new VpnDriverControlChannelMessageContract
@@ -160,6 +160,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
         public void Dispose()
         {
             // Normal disposible
+            _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+            _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+            _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
             try
             {
                 // Unblock any pending operations before disposing
