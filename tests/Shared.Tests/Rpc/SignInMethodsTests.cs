@@ -33,13 +33,15 @@ public class SignInMethodsTests
         return ui;
     }
 
-    [Fact]
-    public async Task LoginSaml_TheBrowserFollowsTheLink_AndTheSessionConnects()
+    [Theory]
+    [InlineData("saml")]
+    [InlineData("oidc")]
+    public async Task LoginSaml_TheBrowserFollowsTheLink_AndTheSessionConnects(string provider)
     {
         await using var bed = await RpcTestBed.StartAsync();
         var link = new TaskCompletionSource<string>();
         bed.StatusProvider.OnSendSamlLink += (url, _) => link.TrySetResult(url);
-        var ui = await CreateProfileAsync(bed, "saml");
+        var ui = await CreateProfileAsync(bed, provider);
         await bed.WaitForAsync(() => bed.Pending<ExternalLoginAction>() is { Authenticating: false });
 
         Assert.True((await CallAsync(ui, "loginSaml")).Success);
