@@ -18,7 +18,7 @@ public class App : ApplicationContext
     public const bool DefaultQuitOnConnectionLost = true;
     private IServiceListener _serviceListener;
 
-    public App(LogicFactory logicConfig, IServiceListenerFactory serviceListenerFactory) : base(logicConfig) 
+    public App(LogicFactory logicFactory, IServiceListenerFactory serviceListenerFactory) : base(logicFactory) 
     {
 	    _serviceListenerFactory = serviceListenerFactory;
     }
