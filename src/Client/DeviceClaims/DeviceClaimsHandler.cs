@@ -149,7 +149,7 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler, IDeviceClaimsTokenConsu
                 "servicerunning" => _onDemandClaimProvider.ServiceRunning(parameter),
                 "servicelist" => _onDemandClaimProvider.ServiceList(),
                 "regexists" => _onDemandClaimProvider.RegExists(parameter),
-                "regquery" => (object)_onDemandClaimProvider.RegQuery(parameter),
+                "regquery" => _onDemandClaimProvider.RegQuery(parameter),
                 _ => throw new NotSupportedException($"unknown command '{claim.Command}'")
             };
         }

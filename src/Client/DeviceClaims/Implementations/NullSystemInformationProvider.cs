@@ -21,7 +21,7 @@ public class NullSystemInformationProvider : ISystemInformationProvider
         get
         {
             var osDescription = PlatformInformation.PrintOs();
-            return new Os(osDescription, osDescription, "x", "desktop", $"x64", DeviceInfo.MachineName);
+            return new Os(osDescription, osDescription, "x", "desktop", "x64", DeviceInfo.MachineName);
         }
     }
 
