@@ -202,7 +202,7 @@ public class DeviceScriptHandler : IDeviceScriptHandler
         string args, int timeout, 
         CancellationToken cancellationToken)
     {
-        return scriptDownloadTask.ContinueWith((a) =>
+        return scriptDownloadTask.ContinueWith(_ =>
         {
             try
             {
