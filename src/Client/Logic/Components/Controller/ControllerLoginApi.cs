@@ -68,7 +68,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// Throws InvalidOperationException when the URL is missing. With checkAll it also throws
         /// when the identity provider is missing.
         /// </summary>
-        private void IsOperationValid(bool checkAll = false)
+        private void ThrowIfOperationInvalid(bool checkAll = false)
         {
             if (_controllerUrl is null)
             {
@@ -171,7 +171,7 @@ namespace Shared.Client.Logic.Components.Controller
         private void SetNewController(ControllerUrl controllerUrl, out string newCertificate)
         {
             // The URL is stored before retrieval, so it stays set even when this method throws.
-            // Later IsOperationValid calls then pass the URL check.
+            // Later ThrowIfOperationInvalid calls then pass the URL check.
             _controllerUrl = controllerUrl;
             Debug.Log.Debug($"HostInfo '{controllerUrl}'");
 
@@ -272,7 +272,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             // Only the URL is required here, because the identity provider is taken from loginData
             // on the next line. RetrieveEntitlementToken and UpdateVpnToken then require both.
-            IsOperationValid();
+            ThrowIfOperationInvalid();
 
             _identityProvider = loginData.IdentityProvider;
             Debug.Log.Info("Logging in using '" + _identityProvider.Name + "'.");
@@ -332,7 +332,7 @@ namespace Shared.Client.Logic.Components.Controller
             // Requires both the URL and the identity provider. Both are normally set by
             // InitializeController or by an earlier LoginAsync that ended in
             // OnBoardingOtpException.
-            IsOperationValid(true);
+            ThrowIfOperationInvalid(true);
 
             try
             {
@@ -552,7 +552,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private void RetrieveEntitlementToken(LoginData loginData)
         {
-            IsOperationValid(true);
+            ThrowIfOperationInvalid(true);
 
             try
             {
@@ -624,7 +624,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private void UpdateVpnToken()
         {
-            IsOperationValid(true);
+            ThrowIfOperationInvalid(true);
 
             try
             {
