@@ -208,9 +208,9 @@ namespace Shared.Client.Logic.Components.Controller
                 string proxyAutoConfigUrl = authorizationData.ProxyAutoConfigUrl;
                 if (!string.IsNullOrEmpty(proxyAutoConfigUrl))
                 {
-                    string reaOption = authorizationData.ProxyAutoConfigPersist ? "" : "not";
+                    string negation = authorizationData.ProxyAutoConfigPersist ? "" : "not";
                     Log.Info($"Proxy Auto Config '{proxyAutoConfigUrl}' is received." +
-                             $" It will {reaOption} persist.");
+                             $" It will {negation} persist.");
                 }
 
                 string trustedNetworkCheckDnsSuffix = authorizationData.TrustedNetworkCheckDnsSuffix;
