@@ -139,7 +139,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
         }
     }
 
-    public List<DisconnectedGateway> PopDisconnectedSites()
+    public List<DisconnectedGateway> PopDisconnectedGateways()
     {
         lock (_lock)
         {

@@ -215,8 +215,8 @@ namespace Shared.Client.Logic.Components.VpnDriver
             }
             
             // Disconnect' any of the site specified
-            var disconnectedGateways = _siteStatusProvider.PopDisconnectedSites();
-            // PopDisconnectedSites removes the entries it returns, so each disconnect is forwarded
+            var disconnectedGateways = _siteStatusProvider.PopDisconnectedGateways();
+            // PopDisconnectedGateways removes the entries it returns, so each disconnect is forwarded
             // once.
             if (disconnectedGateways.Count > 0)
             {

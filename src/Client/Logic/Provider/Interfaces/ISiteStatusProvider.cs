@@ -38,7 +38,7 @@ public interface ISiteStatusProvider
     /// <summary>
     /// Returns the gateways to drop and forgets them.
     /// </summary>
-    List<DisconnectedGateway> PopDisconnectedSites();
+    List<DisconnectedGateway> PopDisconnectedGateways();
 
     /// <summary>
     /// The site's gateway reported the site's current gateways; they replace the token's list.
