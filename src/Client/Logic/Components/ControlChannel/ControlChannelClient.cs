@@ -153,15 +153,13 @@ public class ControlChannelClient : IControlChannelClient, IDisposable
     {
         // Exceptions of any other type map to null, so the failed result then carries no
         // exception.
-        Exception result = e switch
+        return e switch
         {
-            RpcException rpc => ConvertFromErrorCode((ControlChannelErrorCodes)(int)rpc.RpcError.Code, rpc),
+            RpcException rpc => ConvertFromErrorCode((ControlChannelErrorCodes)rpc.RpcError.Code, rpc),
             RemoteInvocationException ex => ConvertFromErrorCode((ControlChannelErrorCodes)ex.ErrorCode, ex),
             ConnectionLostException ex => new IOException(),
             _ => null
         };
-
-        return result;
     }
 
     /// <summary>
