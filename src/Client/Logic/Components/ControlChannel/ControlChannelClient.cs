@@ -132,17 +132,17 @@ public class ControlChannelClient : IControlChannelClient, IDisposable
                 // Unwraps the AggregateException so the mapping below sees the RPC exception
                 // itself.
                 Exception exception = task.Exception.InnerException ?? task.Exception;
-                handler.CreateRequest()(new AsyncRequestResult<bool>(false, ConvertFromErrorCode(exception)), method);
+                handler.CreateResultCallback()(new AsyncRequestResult<bool>(false, ConvertFromErrorCode(exception)), method);
             }
             else if (task.IsCanceled)
             {
                 // A cancelled call, such as one stopped by the timeout, is reported as an
                 // IOException, the same as a lost connection.
-                handler.CreateRequest()(new AsyncRequestResult<bool>(false, new IOException()), method);
+                handler.CreateResultCallback()(new AsyncRequestResult<bool>(false, new IOException()), method);
             }
             else
             {
-                handler.CreateRequest()(new AsyncRequestResult<bool>(true, null), method);
+                handler.CreateResultCallback()(new AsyncRequestResult<bool>(true, null), method);
             }
         }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
 

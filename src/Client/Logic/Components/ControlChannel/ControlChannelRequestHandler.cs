@@ -22,7 +22,7 @@ public class ControlChannelRequestHandler : IControlChannelRequestHandler
     /// <summary>
     /// The callback that stores the result of the request (and names its method for the log).
     /// </summary>
-    public Action<AsyncRequestResult<bool>, string> CreateRequest() => (result, method) =>
+    public Action<AsyncRequestResult<bool>, string> CreateResultCallback() => (result, method) =>
     {
         Log.Debug(_debugName.CreateCallerLog($"Result of '{method}': {result.Result} {result.Exception?.GetType().Name}"));
         _result = result;
