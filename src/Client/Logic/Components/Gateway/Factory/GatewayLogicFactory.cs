@@ -71,8 +71,8 @@ public class GatewayLogicFactory : IGatewayLogicFactory
             (TimePassed)30d
         );
 
-        // Separate backoff for waiting on the tunnel, from 3 s to at most 10 s.
-        var tunnelReadyTimer = new RetryTimerIncreasing(
+        // Separate backoff for sending unreachable sites, from 3 s to at most 10 s.
+        var unreachableSiteTimer = new RetryTimerIncreasing(
             (TimePassed)3d,
             (TimePassed)10d
         );
@@ -86,7 +86,7 @@ public class GatewayLogicFactory : IGatewayLogicFactory
             _tokenProvider,
             _deviceTokenConsumer,
             reconnectTimer,
-            tunnelReadyTimer);
+            unreachableSiteTimer);
     }
 
     /// <summary>
