@@ -50,11 +50,11 @@ public class SitesLogic : IDisposable
     /// Takes the driver's statuses when they changed (an empty Sites stops every gateway logic),
     /// then processes the gateway logics.
     /// </summary>
-    public void SynchronizeSites(Types.Sites sites, bool hasChangedProcessingOrder, Time currentTime)
+    public void SynchronizeSites(Types.Sites sites, bool sitesChanged, Time currentTime)
     {
         lock (_gateways)
         {
-            if (hasChangedProcessingOrder)
+            if (sitesChanged)
             {
                 _sites = sites;
                 UpdateGatewayLogics(currentTime);
