@@ -9,7 +9,6 @@ using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Controller;
-using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
@@ -65,7 +64,7 @@ public class LogicFactory
             var controllerApi = new ControllerApi(secureStorage, _systemInformation, certificates, tokens, setup,
                 new DeviceClaimsHandler(_systemInformation, onDemandClaims, deviceScripts), overrideSrcIp,
                 ControllerConnectionTimeoutSeconds);
-            return (IControllerLoginApi)new ControllerLoginApi(controllerApi, certificates, secureStorage, tokens, false);
+            return new ControllerLoginApi(controllerApi, certificates, secureStorage, tokens, false);
         });
         var logPackageHandler = new LogPackageHandler(_settings.LogFolder == null ? new List<string>() : new List<string> { _settings.LogFolder });
         var appSettings = new AppSettings
