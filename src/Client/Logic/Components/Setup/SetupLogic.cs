@@ -37,7 +37,7 @@ public class SetupLogic
 
     private readonly ConcurrentQueue<Task> _taskProcessingQueue = new();
 
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
     private readonly ISettingsManager _settingsManager;
 
     public SetupLogic(Setup setup, ISettingsManager settingsManager, Func<IControllerLoginApi> controllerLoginApiFactory)
@@ -47,7 +47,7 @@ public class SetupLogic
         _controllerLoginApiFactory = controllerLoginApiFactory;
         // Increases from 1 to 30 between retries. It stays inactive until a headless retrieval
         // restarts it.
-        _headlessRetryRetryTimer = new RetryTimerIncreasing((TimePassed)1d, (TimePassed)30d, RetryTimer.Behavior.Inactive);
+        _headlessRetryTimer = new RetryTimerIncreasing((TimePassed)1d, (TimePassed)30d, RetryTimer.Behavior.Inactive);
         // Only queues the initial load. Nothing is read until Process runs.
         RetrieveSetupAsync();
     }
@@ -69,7 +69,7 @@ public class SetupLogic
             {
                 // Headless clients arm the increasing retry timer, so Process runs this retrieval
                 // again after the timeout until a profile is created.
-                _headlessRetryRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
+                _headlessRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
             }
 
             ApplyProfileConfigurationsFromDisk();
@@ -277,7 +277,7 @@ public class SetupLogic
 
             // A successful creation restarts the headless retry backoff from its shortest
             // interval.
-            _headlessRetryRetryTimer.Reset();
+            _headlessRetryTimer.Reset();
 
             return profile;
         }
@@ -577,7 +577,7 @@ public class SetupLogic
         {
             // Idle headless clients return false until the retry timer expires, then queue a new
             // retrieval. The queue is then non-empty, so the checks below yield false.
-            if (!_headlessRetryRetryTimer.HasTimedOut(currentTime))
+            if (!_headlessRetryTimer.HasTimedOut(currentTime))
             {
                 return false;
             }
