@@ -265,7 +265,7 @@ public class SetupLogic
             var controllerUrl = new ControllerUrl(uri, urlConfig.Spa);
             using var controllerLoginApi = _controllerLoginApiFactory();
             controllerLoginApi.InitializeController(controllerUrl, urlConfig.CaFingerprint, urlConfig.IdentityProviderName, urlConfig.NextCaFingerprint, out var identityProvider,
-                out var defaultProfilesJson, out var nextCaFingerprint);
+                out var caCertificate, out var nextCaFingerprint);
 
             // Without a configured name, the host and provider are joined, e.g. host ctl.local and
             // provider Corp give "ctl.local-Corp". A next CA fingerprint returned by the
@@ -273,7 +273,7 @@ public class SetupLogic
             var profile = new Profile(urlConfig.ProfileName ?? $"{uri.Host}-{identityProvider.Name}", controllerUrl, nextCaFingerprint ?? urlConfig.CaFingerprint,
                 identityProvider);
 
-            _currentSetup.StoreProfile(profile, defaultProfilesJson);
+            _currentSetup.StoreProfile(profile, caCertificate);
 
             // A successful creation restarts the headless retry backoff from its shortest
             // interval.
@@ -467,8 +467,8 @@ public class SetupLogic
 
         using var controllerLoginApi = _controllerLoginApiFactory();
         controllerLoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, nextCaFingerprint,
-            out var identityProvider, out var defaultProfilesJson, out var newNextCaFingerprint);
-        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), defaultProfilesJson);
+            out var identityProvider, out var caCertificate, out var newNextCaFingerprint);
+        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), caCertificate);
     }
 
     /// <summary>
