@@ -460,15 +460,15 @@ public class SetupLogic
     /// Initialize (get providers, caFingerprint etc.) from profile config with the controller and store the profile config in store.
     /// </summary>
     /// <param name="profile"> The ProfileConfiguration to load from the controller.</param>
-    /// <param name="configuringCollectiveIdentifier">Configure Collective Identifier</param>
-    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollectiveIdentifier)
+    /// <param name="configuringCollective">CA fingerprint of the configuring collective</param>
+    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollective)
     {
         string nextCaFingerprint = null;
 
         using var controllerLoginApi = _controllerLoginApiFactory();
         controllerLoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, nextCaFingerprint,
             out var identityProvider, out var caCertificate, out var newNextCaFingerprint);
-        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), caCertificate);
+        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollective), caCertificate);
     }
 
     /// <summary>
