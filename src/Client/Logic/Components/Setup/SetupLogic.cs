@@ -463,11 +463,9 @@ public class SetupLogic
     /// <param name="configuringCollective">CA fingerprint of the configuring collective</param>
     private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollective)
     {
-        string nextCaFingerprint = null;
-
         using var controllerLoginApi = _controllerLoginApiFactory();
-        controllerLoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, nextCaFingerprint,
-            out var identityProvider, out var caCertificate, out var newNextCaFingerprint);
+        controllerLoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, null,
+            out var identityProvider, out var caCertificate, out var nextCaFingerprint);
         _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollective), caCertificate);
     }
 
