@@ -11,10 +11,10 @@ public class CertificateLoginAction : AuthenticationLoginAction
     /// </summary>
     public void SetCertificateThumbprint(string certificateThumbprint)
     {
-        var tempSecureCert = SelectedCertificate?.Id;
+        var previousCertificateId = SelectedCertificate?.Id;
         SelectedCertificate = Certificates?.Find(cert => cert.Id == certificateThumbprint);
 
-        if (tempSecureCert != SelectedCertificate?.Id)
+        if (previousCertificateId != SelectedCertificate?.Id)
         {
             CleanPin = true;
         }
