@@ -73,8 +73,8 @@ namespace Shared.Client.Logic.Components.Login.Handler {
         public Task<LoginHandlerResult> StartAsync() {
             DefaultActionData(_consumerLoginAction);
 
-            _consumerLoginAction.OnUserInput += HandleInputLoginLoginAction;
-            _consumerLoginAction.OnCancel += HandleCancelLoginLoginAction;
+            _consumerLoginAction.OnUserInput += HandleInputLoginAction;
+            _consumerLoginAction.OnCancel += HandleCancelLoginAction;
 
             RequestNewInput(_consumerLoginAction);
             _consumerLoginAction.LogoutErrorMessage = null;
@@ -97,7 +97,7 @@ namespace Shared.Client.Logic.Components.Login.Handler {
             return await _taskSource.Task;
         }
 
-        private void HandleInputLoginLoginAction() {
+        private void HandleInputLoginAction() {
             if (_consumerLoginAction.GoToLogin) {
                 Finish(LoginState.Login);
                 return;
@@ -116,7 +116,7 @@ namespace Shared.Client.Logic.Components.Login.Handler {
             _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing));
         }
 
-        private void HandleCancelLoginLoginAction() {
+        private void HandleCancelLoginAction() {
             Log.Debug("Process cancel for action");
 
             RequestNewInput(_consumerLoginAction, true);
@@ -139,8 +139,8 @@ namespace Shared.Client.Logic.Components.Login.Handler {
         protected void Finish(LoginHandlerResult result) {
             Log.Debug($"Finish handler with new state '{result.LoginState}'");
 
-            _consumerLoginAction.OnUserInput -= HandleInputLoginLoginAction;
-            _consumerLoginAction.OnCancel -= HandleCancelLoginLoginAction;
+            _consumerLoginAction.OnUserInput -= HandleInputLoginAction;
+            _consumerLoginAction.OnCancel -= HandleCancelLoginAction;
 
             CleanUp(_consumerLoginAction);
             ActionCenter.RemoveRequest(_consumerLoginAction, true);
