@@ -64,7 +64,7 @@ public class SessionCollectionLogic : IDisposable
     /// Requires a current session. Returns MinValue when its profile has no sessions in the
     /// collection. An empty list would make Min throw.
     /// </summary>
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
         var currentProfile = CurrentSessionLogic.Profile;
         if (!_sessionCollection.TryGetSessionLogics(currentProfile, out var sessionLogics))

@@ -78,7 +78,7 @@ public class StatusProvider : IActionCenterConsumer
 
     public DateTimeOffset GetFirstUnavailableAtAtInGroup()
     {
-        return _sessionCollectionLogic.GetFirstUnavailableAtAtInGroup();
+        return _sessionCollectionLogic.GetFirstUnavailableAtInGroup();
     }
 
     private Session.ISessionLogic CurrentSessionLogic =>
