@@ -544,18 +544,18 @@ namespace Shared.Client.Logic.Components.Session
             AddConsumableAsync(updateConsumable).GetAwaiter().GetResult();
         }
 
-        private async Task AddConsumableAsync(IConsumable updateConsumable)
+        private async Task AddConsumableAsync(IConsumable consumable)
         {
             // Before LoggedInState no UserActionLifeCycleLogic exists, so consumables are buffered
             // in _loginData. PrepareStateAsync hands them over when it creates the logic. After
             // DiscardState nulls it, they are buffered again.
             if (_userActionLifeCycleLogic == null)
             {
-                _loginData.Consumables.Add(updateConsumable);
+                _loginData.Consumables.Add(consumable);
             }
             else
             {
-                await _userActionLifeCycleLogic.ConsumeAsync(updateConsumable);
+                await _userActionLifeCycleLogic.ConsumeAsync(consumable);
             }
         }
 
