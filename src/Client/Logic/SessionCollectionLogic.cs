@@ -214,7 +214,7 @@ public class SessionCollectionLogic : IDisposable
     private void AddSessionLogic(ISessionLogic sessionLogic)
     {
         // Only one session per profile is kept; a later one for the same profile is not added.
-        if (_sessionCollection.TryGetSessionLogic(sessionLogic.Profile, out var existingLogic))
+        if (_sessionCollection.TryGetSessionLogic(sessionLogic.Profile, out _))
         {
             return;
         }
