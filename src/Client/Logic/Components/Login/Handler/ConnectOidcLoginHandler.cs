@@ -81,8 +81,8 @@ namespace Shared.Client.Logic.Components.Login.Handler {
                 // Provider details are fetched only while no tokens are held. With tokens, the
                 // details already on _oidcProvider are reused.
                 if (!_oidcProvider.HasTokens) {
-                    var otherProvider = FetchProviderDetails();
-                    _oidcProvider.UpdateDetails(otherProvider);
+                    var externalProvider = FetchProviderDetails();
+                    _oidcProvider.UpdateDetails(externalProvider);
                 }
             } catch (IOErrorMessageException e) {
                 action.ErrorMessage = e.ErrorMessage;
