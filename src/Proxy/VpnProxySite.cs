@@ -21,7 +21,7 @@ namespace Shared.Proxy
     {
         public VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
         {
-            this.oc = vpn;
+            this._proxyVpnDevice = vpn;
 
             _dynamicRoutes = new List<string>();
             _dynamicExcludedRoutes = new List<string>();
@@ -202,7 +202,7 @@ namespace Shared.Proxy
             if (this._tunnel == 0 || error.VpnErrorCode != VpnErrorCode.None)
             {
                 this._currentVpnGateway.DeadAt = DateTime.Now;
-                this.oc.SetSiteStatus(this.Name, null, null, null, VpnSiteStatus.Down, error.VpnErrorCode);
+                this._proxyVpnDevice.SetSiteStatus(this.Name, null, null, null, VpnSiteStatus.Down, error.VpnErrorCode);
                 Log.Info(_debugName.CreateCallerLog($"Connection to {_currentHost} ({_currentIP}) failed: {error.ToLogString()}"));
                 if (this._tunnel != 0)
                 {
@@ -212,7 +212,7 @@ namespace Shared.Proxy
             }
             else
             {
-                this.oc.SetSiteStatus(this.Name, this._currentVpnGateway.Id, this._currentHost, this._currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
+                this._proxyVpnDevice.SetSiteStatus(this.Name, this._currentVpnGateway.Id, this._currentHost, this._currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
                 Log.Info(_debugName.CreateCallerLog($"Connection opened with {_currentHost} ({_currentIP})"));
             }
 
@@ -229,7 +229,7 @@ namespace Shared.Proxy
         {
             if (sendStatus)
             {
-                this.oc.SetSiteStatus(this.Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
+                this._proxyVpnDevice.SetSiteStatus(this.Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
             }
             // The site rules are not valid anymore
             this._tunnelRulesReady = false;
@@ -334,7 +334,7 @@ namespace Shared.Proxy
                     return;
                 case VpnSubTypeReady:
                     Log.Debug(_debugName.CreateCallerLog("READY"));
-                    this.oc.SetSiteStatus(this.Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
+                    this._proxyVpnDevice.SetSiteStatus(this.Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
                     break;
                 case VpnSubTypePing:
                     Log.Debug(_debugName.CreateCallerLog("PING"));
@@ -391,7 +391,7 @@ namespace Shared.Proxy
                             pos = 0;
                             break;
                     }
-                    oc.SendTo(Name, Encoding.UTF8.GetString(data, pos, message_len));
+                    _proxyVpnDevice.SendTo(Name, Encoding.UTF8.GetString(data, pos, message_len));
                     break;
                 case VpnSubTypeRoutes:
                 case VpnSubTypeExcludedRoutes:
@@ -590,7 +590,7 @@ namespace Shared.Proxy
                             Log.Info(_debugName.CreateCallerLog($"[{_currentVpnGateway.Id}] Got AppHealth {_currentVpnGateway.AppsUnhealthy}/{_currentVpnGateway.AppsTotal}"));
                             if (!this.CheckAppHealth())
                             {
-                                this.oc.ReconnectSite(this);
+                                this._proxyVpnDevice.ReconnectSite(this);
                             }
                         }
                         else
@@ -673,9 +673,9 @@ namespace Shared.Proxy
 
                 Log.Debug(_debugName.CreateCallerLog("Route '" + r + "' was removed, removing from SdpProxy"));
                 if (excluded)
-                    oc.RemoveSiteExcludedRoute(this.ProxySiteId, r);
+                    _proxyVpnDevice.RemoveSiteExcludedRoute(this.ProxySiteId, r);
                 else
-                    oc.RemoveSiteRoute(this.ProxySiteId, r);
+                    _proxyVpnDevice.RemoveSiteRoute(this.ProxySiteId, r);
             }
 
             // Add new routes
@@ -688,9 +688,9 @@ namespace Shared.Proxy
 
                 Log.Debug(_debugName.CreateCallerLog("Route '" + r + "' was added, updating in SdpProxy"));
                 if (excluded)
-                    oc.AddSiteExcludedRoute(this.ProxySiteId, r);
+                    _proxyVpnDevice.AddSiteExcludedRoute(this.ProxySiteId, r);
                 else
-                    oc.AddSiteRoute(this.ProxySiteId, r);
+                    _proxyVpnDevice.AddSiteRoute(this.ProxySiteId, r);
             }
 
             // Stored only after both loops, since the removal loop walks the old list.
@@ -800,7 +800,7 @@ namespace Shared.Proxy
         private const string _debugName = "VPN Proxy Site";
         private VpnGateway _currentVpnGateway;
         private Boolean _tunnelRulesReady;
-        private ProxyVpnDevice oc;
+        private ProxyVpnDevice _proxyVpnDevice;
         private const byte VpnSubTypeReady = 0;
         private const byte VpnSubTypeStatistics = 1;
         private const int CTRL_MSG_HDR_SIZE = 4;
