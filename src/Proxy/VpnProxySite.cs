@@ -380,14 +380,14 @@ namespace Shared.Proxy
                             Log.Debug(_debugName.CreateCallerLog("Got compressed SendTo"));
                             // Unpacked output gets room for 64 times the compressed size. A
                             // negative result drops the message.
-                            var packedData = new byte[message_len * 64];
-                            message_len = SslWrapper.shim_unpack(compression, data, pos, message_len, packedData, packedData.Length);
+                            var unpackedData = new byte[message_len * 64];
+                            message_len = SslWrapper.shim_unpack(compression, data, pos, message_len, unpackedData, unpackedData.Length);
                             if (message_len < 0)
                             {
                                 Log.Debug(_debugName.CreateCallerLog("Failed to unpack SendTo"));
                                 return;
                             }
-                            data = packedData;
+                            data = unpackedData;
                             pos = 0;
                             break;
                     }
@@ -418,15 +418,15 @@ namespace Shared.Proxy
                                 break;
                             case ZlibCompression:
                                 Log.Debug(_debugName.CreateCallerLog("Got compressed routes"));
-                                var packedRouteData = new byte[routeLen * 64];
+                                var unpackedRouteData = new byte[routeLen * 64];
                                 routeLen = SslWrapper.shim_unpack(routeCompression, routeData, routePos,
-                                    routeLen, packedRouteData, packedRouteData.Length);
+                                    routeLen, unpackedRouteData, unpackedRouteData.Length);
                                 if (routeLen < 0)
                                 {
                                     Log.Debug(_debugName.CreateCallerLog("Failed to unpack routes"));
                                     return;
                                 }
-                                routeData = packedRouteData;
+                                routeData = unpackedRouteData;
                                 routePos = 0;
                                 break;
                         }
@@ -723,10 +723,10 @@ namespace Shared.Proxy
                 // Compressed bytes are written over the uncompressed copy in pkt, with at most len
                 // bytes of room. Only a positive result is used; otherwise the uncompressed copy
                 // is sent.
-                var pkttmp = SslWrapper.shim_pack(ZlibCompression, data, len, pkt, CTRL_COMPRESSION_HDR_SIZE + CTRL_MSG_HDR_SIZE, len);
-                if (pkttmp > 0)
+                var packedLen = SslWrapper.shim_pack(ZlibCompression, data, len, pkt, CTRL_COMPRESSION_HDR_SIZE + CTRL_MSG_HDR_SIZE, len);
+                if (packedLen > 0)
                 {
-                    len = pkttmp;
+                    len = packedLen;
                     pkt[CTRL_MSG_HDR_SIZE] = ZlibCompression; // choose DEFLATE as compression method
                 }
             }
