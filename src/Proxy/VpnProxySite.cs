@@ -510,7 +510,7 @@ namespace Shared.Proxy
 
                     // Bytes 6 to 9 hold, big-endian, how many payload bytes still follow after
                     // this fragment, so the last fragment carries 0.
-                    var curLen = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
+                    var remainingLen = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
                     var nowLen = (uint)(message_len - CTRL_FRAGMENT_HDR_SIZE);
                     // The first fragment fixes the subtype, compression and total size for the
                     // whole message. Later fragments are only checked against these while
@@ -520,7 +520,7 @@ namespace Shared.Proxy
                         // Rejects a first fragment whose announced total plus the 5-byte rebuilt
                         // header could not fit in one .NET array. This also keeps the uint sum
                         // below from wrapping.
-                        if (curLen > (uint)Array.MaxLength - (CTRL_MSG_HDR_SIZE + 1) - nowLen)
+                        if (remainingLen > (uint)Array.MaxLength - (CTRL_MSG_HDR_SIZE + 1) - nowLen)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Invalid fragment length"));
                             fragmentPacketPos = 0;
@@ -530,14 +530,14 @@ namespace Shared.Proxy
                         // new fragment message
                         fragmentSubtype = packet[CTRL_MSG_HDR_SIZE];
                         fragmentCompression = packet[CTRL_MSG_HDR_SIZE+CTRL_COMPRESSION_HDR_SIZE];
-                        fragmentTotalLength = curLen + nowLen;
+                        fragmentTotalLength = remainingLen + nowLen;
                         // Socket stream type + total length + variables from this one; grows as fragments arrive
                         fragmentPacket = new byte[CTRL_MSG_HDR_SIZE + 1 + nowLen];
                     }
                     else if (packet[CTRL_MSG_HDR_SIZE] != fragmentSubtype ||
                         packet[CTRL_MSG_HDR_SIZE+CTRL_COMPRESSION_HDR_SIZE] != fragmentCompression ||
                         nowLen > fragmentTotalLength - fragmentPacketPos ||
-                        fragmentTotalLength - fragmentPacketPos != curLen + nowLen)
+                        fragmentTotalLength - fragmentPacketPos != remainingLen + nowLen)
                     {
                         Log.Debug(_debugName.CreateCallerLog("Out of order fragment"));
 
