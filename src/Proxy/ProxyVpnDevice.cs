@@ -658,21 +658,21 @@ public class ProxyVpnDevice : IVpnDevice
                 var index = "dns.server.".Length;
                 if (domain.IndexOf(':', index) == -1)
                 {
-                    int nDomainsSlash = 0;
-                    var indexSlash = index;
+                    int nDots = 0;
+                    var indexDot = index;
 
                     // skip the dots of the IPv4 server address
-                    while (nDomainsSlash < 4 && (indexSlash = domain.IndexOf('.', indexSlash + 1)) != -1) nDomainsSlash++;
+                    while (nDots < 4 && (indexDot = domain.IndexOf('.', indexDot + 1)) != -1) nDots++;
 
                     // Without a dot after the address there is no domain, and the entry is skipped.
-                    if (indexSlash == -1)
+                    if (indexDot == -1)
                     {
                         Log.Warn($"Invalid DNS Search Domain: {domain}");
                         continue;
                     }
 
-                    dom = domain.Substring(indexSlash + 1);
-                    server = domain.Substring(index, indexSlash - index);
+                    dom = domain.Substring(indexDot + 1);
+                    server = domain.Substring(index, indexDot - index);
                     dnsDomains.Add(domain);
                 }
                 else
