@@ -31,8 +31,7 @@ namespace Shared.Utility.Url
                     Log.Info("Resolved IPs: " + ips.ToArrayString());
                 }
                 var ub = new UriBuilder(url) { Host = hostname };
-                var newUrl = ub.Uri;
-                return newUrl;
+                return ub.Uri;
             }
             catch (AggregateException ae)
             {
