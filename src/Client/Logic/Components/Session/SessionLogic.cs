@@ -697,7 +697,7 @@ namespace Shared.Client.Logic.Components.Session
             // Group failover is held back until at least one minute has passed since the first
             // profile in the group became unavailable. Example: first unavailable 30 seconds ago
             // gives 0.5 minutes, so it waits.
-            var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtAtInGroup();
+            var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtInGroup();
             var minutesSinceFirstUnavailableAt = (DateTimeOffset.Now - firstUnavailableAt).TotalMinutes;
             const int firstProfileGroupRetryMinutes = 1;
             if (minutesSinceFirstUnavailableAt < firstProfileGroupRetryMinutes)
@@ -839,8 +839,8 @@ namespace Shared.Client.Logic.Components.Session
 
             ProcessVpnDriver(currentTime);
 
-            var hasChangedProcessingOrder = _siteStatusProvider.GetSitesOnChange(out var sites);
-            _sitesLogic.SynchronizeSites(sites, hasChangedProcessingOrder, currentTime);
+            var sitesChanged = _siteStatusProvider.GetSitesOnChange(out var sites);
+            _sitesLogic.SynchronizeSites(sites, sitesChanged, currentTime);
 
             await _clientAppLogic.ProcessAsync();
 

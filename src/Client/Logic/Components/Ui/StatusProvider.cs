@@ -76,7 +76,7 @@ public class StatusProvider : IActionCenterConsumer
         return _sessionCollectionLogic.IsFallbackSession();
     }
 
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
         return _sessionCollectionLogic.GetFirstUnavailableAtInGroup();
     }
