@@ -448,7 +448,7 @@ namespace Shared.Client.Logic.Components.Controller
             PostAuthenticationResponse response;
             try
             {
-                response = await _controllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider).ConfigureAwait(continueOnCapturedContext: false); ;
+                response = await _controllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider).ConfigureAwait(continueOnCapturedContext: false);
                 if (response == null)
                 {
                     // A null response is raised as ArgumentNullException, which the
